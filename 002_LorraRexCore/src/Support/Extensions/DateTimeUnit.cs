@@ -1,0 +1,15 @@
+namespace LorraRex.Core.Support.Extensions
+{
+	/// <summary>
+	/// Ordered from smallest to largest unit.
+	/// </summary>
+	public enum DateTimeUnit
+	{
+		Second,
+		Minute,
+		Hour,
+		Day,
+		Month,
+		Year
+	}
+}

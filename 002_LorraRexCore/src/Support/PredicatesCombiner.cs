@@ -1,0 +1,57 @@
+using System;
+using System.Collections.Generic;
+using System.Linq;
+using System.Linq.Expressions;
+
+namespace LorraRex.Core.Support
+{
+    /// <summary>
+    /// Rewrites each predicate's own parameter to one common parameter while folding the bodies
+    /// with a subclass operator.
+    /// </summary>
+    public abstract class PredicatesCombiner : ExpressionVisitor
+    {
+        protected ParameterExpression combinedParameterExpression;
+        private ParameterExpression currentParameterExpression;
+        private IEnumerable<LambdaExpression> predicates;
+        protected abstract BinaryExpression CombineExpressions(Expression currentCombination, Expression nextPredicate);
+
+        protected PredicatesCombiner(IEnumerable<LambdaExpression> predicates)
+        {
+            this.predicates = predicates;
+        }
+
+        protected Expression GetExpression(Type parameterType)
+        {
+            // A fresh parameter per call, so repeated calls don't share expression nodes with
+            // earlier results.
+            combinedParameterExpression = Expression.Parameter(parameterType, "a");
+            Expression exp = null;
+            // Reversed so folding as combine(accumulated, next) still yields the predicates in
+            // their given order... no: for p1,p2,p3 the result is (p3 op p2) op p1.
+            foreach (var predicate in predicates.Reverse())
+            {
+                // Only the first parameter is replaced; other parameters pass through unchanged.
+                currentParameterExpression = predicate.Parameters[0];
+                var rewrittenPredicate = this.Visit(predicate.Body);
+                if (exp == null)
+                {
+                    exp = rewrittenPredicate;
+                }
+                else
+                {
+                    exp = CombineExpressions(exp, rewrittenPredicate);
+                }
+            }
+            return exp;
+        }
+        protected override Expression VisitParameter(ParameterExpression node)
+        {
+            // Reference comparison: only the exact parameter of the lambda being visited is
+            // swapped.
+            if (node == currentParameterExpression)
+                return combinedParameterExpression;
+            return base.VisitParameter(node);
+        }
+    }
+}

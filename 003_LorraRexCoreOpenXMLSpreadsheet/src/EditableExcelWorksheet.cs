@@ -1,0 +1,16 @@
+namespace LorraRex.Core.OpenXML.Spreadsheet
+{
+    internal class EditableExcelWorksheet : ExcelWorksheet
+    {
+        public override void SaveChanges()
+        {
+            WorksheetPart.Worksheet.Save();
+            Workbook.SaveChanges();
+        }
+
+        internal EditableExcelWorksheet(ExcelWorkbook workbook)
+        : base(workbook)
+        {
+        }
+    }
+}
