@@ -10,14 +10,9 @@ using LorraRex.Core.Operations.Behaviors;
 using LorraRex.Core.Repository;
 using LorraRex.Core.Operations.Aspects;
 using LorraRex.Core.EntityChangeTracking;
-using LorraRex.Core.EntityFramework;
 using System.Collections.Generic;
 using System.ComponentModel.Composition;
-using LorraRex.Core.EntityFramework.Configuration;
-using LorraRex.Core.EntityFramework.Configuration.Model;
 using LorraRex.Core.Logging;
-using LorraRex.Core.Mapping;
-using LorraRex.Core.Security;
 
 namespace LorraRex.Core.Operations
 {

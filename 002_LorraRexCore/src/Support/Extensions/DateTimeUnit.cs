@@ -5,6 +5,7 @@ namespace LorraRex.Core.Support.Extensions
 	/// </summary>
 	public enum DateTimeUnit
 	{
+		Millisecond,
 		Second,
 		Minute,
 		Hour,
