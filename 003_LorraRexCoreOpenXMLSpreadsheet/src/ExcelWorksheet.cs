@@ -140,6 +140,8 @@ namespace LorraRex.Core.OpenXML.Spreadsheet
             Type targetType = GetCellValueDataType(cell);
             if (targetType == typeof(DateTime))
                 return DateTime.FromOADate(double.Parse(strValue, CultureInfo.InvariantCulture));
+            if (targetType == typeof(bool))
+                return strValue == "1";
 
             return Convert.ChangeType(strValue, targetType, CultureInfo.InvariantCulture);
         }
