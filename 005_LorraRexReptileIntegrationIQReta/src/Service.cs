@@ -121,4 +121,10 @@ namespace LorraRex.Reptile.Integration.IQRetail
 
 	}
 
+	// Found by the install helper, which installs the service under the configured name.
+	[RunInstaller(true)]
+	public class ProjectInstaller : LorraRex.Core.Service.ServiceInstaller
+	{
+	}
+
 }

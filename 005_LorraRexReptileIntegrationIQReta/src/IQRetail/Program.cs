@@ -17,6 +17,7 @@ using LorraRex.Reptile.Integration.IQRetail.Services.IQRetail;
 using LorraRex.Reptile.Integration.IQRetail.Services.Palladium;
 using LorraRex.Reptile.Integration.IQRetail.Services.Pastel;
 using LorraRex.Reptile.Integration.IQRetail.Services.Syspro;
+using ServiceConfiguration = LorraRex.Reptile.Integration.IQRetail.ServiceConfiguration;
 
 namespace IQRetail
 {

@@ -63,7 +63,7 @@ namespace LorraRex.Reptile.Integration.IQRetail.Services.IQRetail
                 iqTable = new ExportRow(reader, users);
             }
 
-            foreach (var col in iqTable.Columns)
+            foreach (ExportRow.ColumnInfo col in iqTable.Columns)
             {
                 Console.WriteLine(string.Format("{0,4} {1,-30} {2}", col.Position, col.IQRetailAttribute, col.Name));
             }
@@ -76,7 +76,7 @@ namespace LorraRex.Reptile.Integration.IQRetail.Services.IQRetail
                 iqTable = new ExportRow(reader, users);
             }
 
-            foreach (var col in iqTable.Columns)
+            foreach (ExportRow.ColumnInfo col in iqTable.Columns)
             {
                 Console.WriteLine(string.Format("{0,4} {1,-30} {2}", col.Position, col.IQRetailAttribute, col.Name));
             }
@@ -890,7 +890,7 @@ namespace LorraRex.Reptile.Integration.IQRetail.Services.IQRetail
 
         /// <summary>
         /// Key comparison here is by reference, against the cached Operations instances. The result
-        /// is always NotRun, whichever operation ran.
+        /// is always Reschedule, whichever operation ran.
         /// </summary>
         public ScheduleActionResult DoAction(IScheduleKey key, DateTime actionTime)
         {
@@ -923,7 +923,7 @@ namespace LorraRex.Reptile.Integration.IQRetail.Services.IQRetail
                 DoSafeAction(() => ImportIQRetailQuotes(actionTime));
             }
            
-            return ScheduleActionResult.NotRun;
+            return ScheduleActionResult.Reschedule;
         }
 
         /// <summary>

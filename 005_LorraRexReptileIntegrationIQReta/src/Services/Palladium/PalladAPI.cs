@@ -6,11 +6,6 @@ using System.IO;
 using System.Linq;
 using System.Xml.Linq;
 using LorraRex.Core.BasicTable;
-using LorraRex.Core.Services;
-using LorraRex.Core.AppConfig;
-using LorraRex.Core.Utilities;
-using LorraRex.Integrations.Platform.Model.Resources;
-using LorraRex.Reptile.ServerProxy;
 using PalladiumSoftware.Integration;
 
 namespace LorraRex.Reptile.Integration.IQRetail.Services.Palladium

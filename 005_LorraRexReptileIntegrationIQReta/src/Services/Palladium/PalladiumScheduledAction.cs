@@ -395,9 +395,9 @@ namespace LorraRex.Reptile.Integration.IQRetail.Services.Palladium
 				});
 			}
 
-			// Complete is returned even when the action failed, because DoSafeAction logs failures
+			// Reschedule is returned even when the action failed, because DoSafeAction logs failures
 			// and does not rethrow them.
-			return ScheduleActionResult.Complete;
+			return ScheduleActionResult.Reschedule;
 		}
 
 		public IScheduleDescription GetDescription(IScheduleKey key)

@@ -96,7 +96,7 @@ namespace LorraRex.Reptile.Integration.IQRetail.Services.Pastel
             public string Token { get { return "no context"; } }
 
             public ScheduleKey()
-                : base(typeof(PastelScheduledAction))
+                : base(typeof(PastelScheduledAction), null)
             {
             }
 
@@ -141,12 +141,12 @@ namespace LorraRex.Reptile.Integration.IQRetail.Services.Pastel
 
         public ScheduleActionResult DoAction(IScheduleKey key, DateTime actionTime)
         {
-            // Always reports OK; failures are only logged by DoSafeAction.
+            // Always reschedules; failures are only logged by DoSafeAction.
             if (key == Operations["exports"])
             {
                 DoSafeAction(() => ExportPastelAll());
             }
-            return ScheduleActionResult.OK;
+            return ScheduleActionResult.Reschedule;
         }
         
         

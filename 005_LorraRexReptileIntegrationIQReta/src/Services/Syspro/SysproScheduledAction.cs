@@ -6,12 +6,9 @@ using System.Linq;
 using System.Xml;
 using System.Xml.Linq;
 using LorraRex.Core;
-using LorraRex.Core.Cache;
 using LorraRex.Core.Configuration;
 using LorraRex.Core.Logging;
-using LorraRex.Core.Logging.Tracing;
 using LorraRex.Core.Operations;
-using LorraRex.Core.Run;
 using LorraRex.Core.Schedule;
 using LorraRex.Core.Support;
 using LorraRex.Core.Support.Extensions;
@@ -75,7 +72,7 @@ namespace LorraRex.Reptile.Integration.IQRetail.Services.Syspro
         private class ScheduleKey : BasicScheduleKey, IOperationContextTokenProvider
         {
             public ScheduleKey()
-                : base(typeof(SysproScheduledAction))
+                : base(typeof(SysproScheduledAction), null)
             {
 
             }
@@ -440,11 +437,11 @@ namespace LorraRex.Reptile.Integration.IQRetail.Services.Syspro
         public ScheduleActionResult DoAction(IScheduleKey key, DateTime actionTime)
         {
             // The checks are independent ifs, not else-ifs. A key that matches none of them does
-            // nothing and still returns None.
+            // nothing and still returns Reschedule.
             if (key == Operations["exports"])
             {
                 // DoSafeAction logs and swallows every failure, so the scheduler always receives
-                // ScheduleActionResult.None, even after an error.
+                // ScheduleActionResult.Reschedule, even after an error.
                 DoSafeAction(() => ExportSyspro(actionTime));
             }
 
@@ -468,7 +465,7 @@ namespace LorraRex.Reptile.Integration.IQRetail.Services.Syspro
                 DoSafeAction(() => ImportSysproOrders(actionTime));
             }
 
-            return ScheduleActionResult.None;
+            return ScheduleActionResult.Reschedule;
         }
 
         public IScheduleDescription GetDescription(IScheduleKey key)
