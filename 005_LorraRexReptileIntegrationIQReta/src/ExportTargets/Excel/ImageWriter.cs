@@ -35,11 +35,11 @@ namespace LorraRex.Reptile.Integration.IQRetail.ExportTargets.Excel
                     if (imageIndex=="") //Primary Image
                     {
                       // "/" is replaced because it would otherwise be read as a path separator.
-                      imageName = outputFileName + "\\Products\\" + code.Replace("/", "_") + " Picture.jpg";
+                      imageName = Path.Combine(outputFileName, "Products", code.Replace("/", "_") + " Picture.jpg");
                     }
                     else
                     {
-                    imageName = outputFileName + "\\Products\\" + code.Replace("/", "_") + " Picture_" + imageIndex + ".jpg";
+                    imageName = Path.Combine(outputFileName, "Products", code.Replace("/", "_") + " Picture_" + imageIndex + ".jpg");
                     }
                     Trace.WriteLine("Saving image to: "+imageName);
 

@@ -1108,11 +1108,9 @@ namespace LorraRex.Reptile.Integration.IQRetail.Services.IQRetail
         private static string GetConfigurationFilePath(string itemName)
         {
             string path = Assembly.GetExecutingAssembly().Location;
-            // The result is the assembly folder followed by ".\Config\". Windows drops the
-            // trailing dot of the folder name when the path is resolved, so this points to Config
-            // beside the assembly. For example, C:\Svc\App.dll gives C:\Svc.\Config\Customers.txt,
-            // which opens C:\Svc\Config\Customers.txt.
-            return path.Substring(0, path.LastIndexOf("\\")) + @".\Config\" + itemName + @".txt";
+            // Config beside the assembly. For example, C:\Svc\App.dll gives
+            // C:\Svc\Config\Customers.txt.
+            return Path.Combine(Path.GetDirectoryName(path), "Config", itemName + ".txt");
         }
 
         /// <summary>
@@ -1127,8 +1125,8 @@ namespace LorraRex.Reptile.Integration.IQRetail.Services.IQRetail
                 IDictionary<int, string> users = new Dictionary<int, string>();
 
                 string path = Assembly.GetExecutingAssembly().Location;
-                path = path.Substring(0, path.LastIndexOf("\\"));
-                using (var reader = File.OpenText(path + @".\Config\Users.txt"))
+                path = Path.GetDirectoryName(path);
+                using (var reader = File.OpenText(Path.Combine(path, "Config", "Users.txt")))
                 {
                     while (!reader.EndOfStream)
                     {
@@ -1159,8 +1157,8 @@ namespace LorraRex.Reptile.Integration.IQRetail.Services.IQRetail
                 IDictionary<int, string> warehouses = new Dictionary<int, string>();
 
                 string path = Assembly.GetExecutingAssembly().Location;
-                path = path.Substring(0, path.LastIndexOf("\\"));
-                using (var reader = File.OpenText(path + @".\Config\Warehouses.txt"))
+                path = Path.GetDirectoryName(path);
+                using (var reader = File.OpenText(Path.Combine(path, "Config", "Warehouses.txt")))
                 {
                     while (!reader.EndOfStream)
                     {

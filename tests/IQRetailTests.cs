@@ -1,0 +1,173 @@
+using System.Collections.Generic;
+using System.IO;
+using System.Linq;
+using LorraRex.Core.OpenXML.BasicTable;
+using Xunit;
+
+namespace IQRetail.Tests
+{
+    /// <summary>
+    /// The IQRetail exports, run through the exe against the IQEntAPI stand-in's data.
+    /// </summary>
+    public class IQRetailTests
+    {
+        /// <summary>
+        /// The header row and the rows of a written workbook's sheet.
+        /// </summary>
+        public static List<object[]> Sheet(string path, out string[] header)
+        {
+            using (var stream = File.OpenRead(path))
+            using (var reader = new ExcelBasicTableReader(stream) { FirstRowContainsHeader = true })
+            {
+                header = reader.Columns.Select(c => c.Name).ToArray();
+                return reader.RowValues.Select(r => r.Cast<object>().ToArray()).ToList();
+            }
+        }
+
+        [Fact]
+        public void CustomersExportHasARowPerDebtorWithItsRepresentativeAndAddress()
+        {
+            using (var program = new ProgramRun("IQRetail"))
+            {
+                program.Run("/customers");
+                string[] header;
+                var rows = Sheet(program.Dropbox("Imports", "Customers.xlsx"), out header);
+
+                Assert.Equal(new[] { "Customer code", "Name", "Address", "Telephone", "Credit limit", "Balance", "Sales rep", "Delivery address" }, header);
+                Assert.Equal(new[] { "CASH01", "TRADE02", "SPAR03" }, rows.Select(r => r[0]));
+                Assert.Equal(new object[] { "TRADE02", "Smith & Sons Trading", "4 Dock Street\nHarbour Park\nDurban\n4001", "031 555 0202", 20000.0, 0.0, "Ben Naidoo", "Warehouse 3, 4 Dock Street, Durban" }, rows[1]);
+                Assert.Equal("021 555 0101,082 555 0101", rows[0][3]);
+            }
+        }
+
+        [Fact]
+        public void ProductsExportHasARowPerStockItem()
+        {
+            using (var program = new ProgramRun("IQRetail"))
+            {
+                foreach (var command in new[] { "/products", "/productsiter" })
+                {
+                    File.Delete(program.Dropbox("Imports", "Products.xlsx"));
+                    program.Run(command);
+                    string[] header;
+                    var rows = Sheet(program.Dropbox("Imports", "Products.xlsx"), out header);
+
+                    Assert.Equal(new[] { "Code", "Name", "Department", "Barcode", "Pack size", "Price", "On hand" }, header);
+                    Assert.Equal(new[] { "1001", "1002", "2001", "2002" }, rows.Select(r => r[0]));
+                    Assert.Equal(new object[] { "1002", "Instant Coffee 200g - Case", "Beverages", "6001001002", 6.0, 89.99, 18.0 }, rows[1]);
+                }
+            }
+        }
+
+        [Fact]
+        public void ProductPicturesAreWrittenForTheItemsThatHaveOne()
+        {
+            using (var program = new ProgramRun("IQRetail"))
+            {
+                var output = program.Run("/productpictures");
+
+                var pictures = Directory.GetFiles(program.Dropbox("Imports", "Products")).Select(Path.GetFileName).OrderBy(n => n);
+                Assert.Equal(new[] { "1001 Picture.jpg", "1002 Picture.jpg" }, pictures);
+                var bytes = File.ReadAllBytes(program.Dropbox("Imports", "Products", "1001 Picture.jpg"));
+                Assert.Equal(new byte[] { 0xFF, 0xD8 }, bytes.Take(2));
+                Assert.Contains("No image for product 2002", output);
+            }
+        }
+
+        [Theory]
+        [InlineData("true", new[] { "Code", "Main Warehouse", "Branch Warehouse" }, new[] { "1001", "30", "10" })]
+        [InlineData("false", new[] { "Code", "Quantity" }, new[] { "1001", "40" })]
+        public void StockLevelsExportTakesTheMapPopulateAllWarehousesPicks(string populateAllWarehouses, string[] columns, string[] firstRow)
+        {
+            using (var program = new ProgramRun("IQRetail", new Dictionary<string, string> { { "PopulateAllWarehouses", populateAllWarehouses } }))
+            {
+                program.Run("/stockLevels");
+                string[] header;
+                var rows = Sheet(program.Dropbox("Imports", "StockLevels.xlsx"), out header);
+
+                Assert.Equal(columns, header);
+                Assert.Equal(4, rows.Count);
+                Assert.Equal(firstRow, rows[0].Select(v => v.ToString()));
+            }
+        }
+
+        [Theory]
+        [InlineData("/sales", "Sales.xlsx", new[] { "SO0101", "SO0101", "SO0101", "SO0102" }, new[] { "1001", "2001", "2002", "1002" })]
+        [InlineData("/invoices", "Invoices.xlsx", new[] { "IN0201", "IN0202", "IN0202" }, new[] { "1001", "1002", "2001" })]
+        public void SalesExportsHaveARowPerItem(string command, string file, string[] documents, string[] products)
+        {
+            using (var program = new ProgramRun("IQRetail"))
+            {
+                program.Run(command);
+                string[] header;
+                var rows = Sheet(program.Dropbox("Imports", file), out header);
+
+                Assert.Equal(documents, rows.Select(r => r[0]));
+                Assert.Equal(products, rows.Select(r => r[3]));
+                Assert.All(rows, r => Assert.Equal(double.Parse((string)r[4]) * double.Parse((string)r[5]), double.Parse((string)r[6]), 2));
+            }
+        }
+
+        [Theory]
+        [InlineData("/dealsbygd", "DealsByGroupDepartment.xlsx", "RETAIL", "Beverages")]
+        [InlineData("/dealsbygp", "DealsByGroupProduct.xlsx", "RETAIL", "1001")]
+        [InlineData("/dealsbydp", "DealsByDebtorProduct.xlsx", "CASH01", "1002")]
+        [InlineData("/dealsbydd", "DealsByDebtorDepartment.xlsx", "SPAR03", "Groceries")]
+        [InlineData("/dealsbyitemized", "DealsItemized.xlsx", "CASH01", "1001")]
+        public void EachDealsExportTakesItsOwnKindOfContractPrice(string command, string file, string firstKey, string secondKey)
+        {
+            using (var program = new ProgramRun("IQRetail"))
+            {
+                program.Run(command);
+                string[] header;
+                var rows = Sheet(program.Dropbox("Imports", file), out header);
+
+                Assert.Equal(command == "/dealsbyitemized" ? 3 : 2, rows.Count);
+                Assert.Equal(new object[] { firstKey, secondKey }, rows[0].Take(2));
+            }
+        }
+
+        [Fact]
+        public void SqlExportsWriteACsvPerQuery()
+        {
+            using (var program = new ProgramRun("IQRetail"))
+            {
+                program.Run("/sqlexports");
+
+                foreach (var file in new[] { "StockOnHand.csv", "StockInStore.csv" })
+                {
+                    var lines = File.ReadAllLines(program.Dropbox("Imports", file));
+                    Assert.Equal(new[] { "CODE,DESCRIPTION,ONHAND", "1001,Rooibos Tea 80s,40", "1002,Instant Coffee 200g,18", "2001,White Sugar 2kg,55" }, lines);
+                }
+            }
+        }
+
+        [Fact]
+        public void TestSetupChecksCommsUsersMapsAndTheDropboxFolder()
+        {
+            using (var program = new ProgramRun("IQRetail"))
+            {
+                var output = program.Run("/testsetup");
+
+                Assert.Contains("PChar result: test", output);
+                Assert.Contains("   2 Ben Naidoo", output);
+                Assert.Contains("   5 Sell_Prices                    Price", output);
+                Assert.Contains("Dropbox/Imports/TestFile.txt", output);
+                Assert.False(File.Exists(program.Dropbox("Imports", "TestFile.txt")));
+            }
+        }
+
+        [Fact]
+        public void AWrongCompanyNumberIsReportedAndNothingIsWritten()
+        {
+            using (var program = new ProgramRun("IQRetail", new Dictionary<string, string> { { "CompanyNumber", "999" } }))
+            {
+                var output = program.Run("/customers");
+
+                Assert.Contains("Code: 1", output);
+                Assert.Contains("Invalid company number", output);
+                Assert.False(File.Exists(program.Dropbox("Imports", "Customers.xlsx")));
+            }
+        }
+    }
+}
