@@ -192,8 +192,7 @@ namespace IQRetail
             if ("/quotes".Equals(args[0], StringComparison.OrdinalIgnoreCase))
             {
                 OpenConsole(args);
-                // The text-or-database choice follows the same pattern as /orders. TestQuotes
-                // below also runs on every path once the try/catch has finished.
+                // The text-or-database choice follows the same pattern as /orders.
                 try
                 {
                     if ("-xml".Equals(args[1], StringComparison.OrdinalIgnoreCase))
@@ -205,14 +204,12 @@ namespace IQRetail
                 {
                     TestQuotes();
                 }
-                TestQuotes();
                 return;
             }
             if ("/quotesfreehand".Equals(args[0], StringComparison.OrdinalIgnoreCase))
             {
                 OpenConsole(args);
-                // This follows the same pattern as /quotes. TestQuotesFreehand below runs after
-                // the try/catch on every path.
+                // This follows the same pattern as /quotes.
                 try
                 {
                     if ("-xml".Equals(args[1], StringComparison.OrdinalIgnoreCase))
@@ -224,7 +221,6 @@ namespace IQRetail
                 {
                     TestQuotesFreehand();
                 }                
-                TestQuotesFreehand();
                 return;
             }
             if ("/invoices".Equals(args[0], StringComparison.OrdinalIgnoreCase))
