@@ -23,7 +23,8 @@ namespace IQRetail.Tests
             var folder = Path.Combine(Path.GetTempPath(), "iqretail-" + Guid.NewGuid().ToString("N"));
             Home = Path.Combine(folder, "program");
             Data = Path.Combine(folder, "data");
-            Copy(Path.Combine(Root, "005_LorraRexReptileIntegrationIQReta", "bin", "Debug", "net48"), Home);
+            // What earlier runs of the build folder left (its Dropbox, logs) stays behind.
+            Copy(Path.Combine(Root, "005_LorraRexReptileIntegrationIQReta", "bin", "Debug", "net48"), Home, "Dropbox", "EventLog", "TextWriterOutput.log", "ErrorLog.log");
             foreach (var stub in new[] { "IQEntAPI", "Encore", "PallIntegration" })
             {
                 Copy(Path.Combine(Root, "stubs", stub, "data"), Path.Combine(Data, stub));
@@ -81,14 +82,17 @@ namespace IQRetail.Tests
             }
         }
 
-        static void Copy(string from, string to)
+        static void Copy(string from, string to, params string[] leftOut)
         {
             Directory.CreateDirectory(to);
             if (!Directory.Exists(from))
                 return;
             foreach (var file in Directory.GetFiles(from, "*", SearchOption.AllDirectories))
             {
-                var target = Path.Combine(to, file.Substring(from.Length + 1));
+                var relative = file.Substring(from.Length + 1);
+                if (leftOut.Contains(relative.Split(Path.DirectorySeparatorChar)[0]))
+                    continue;
+                var target = Path.Combine(to, relative);
                 Directory.CreateDirectory(Path.GetDirectoryName(target));
                 File.Copy(file, target);
             }

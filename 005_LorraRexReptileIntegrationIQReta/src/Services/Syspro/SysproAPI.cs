@@ -539,7 +539,7 @@ namespace LorraRex.Reptile.Integration.IQRetail.Services.Syspro
             } //end switch
             var dataArray = utilities.Logon(ServiceConfiguration.UserNumber, ServiceConfiguration.UserPassword, ServiceConfiguration.CompanyNumber, ServiceConfiguration.CompanyPassword, Language.ENGLISH, LogDetail.ldNoDebug, sysproInstance, "");
 
-            var requestString = GetOrderElements(lineItems).ToString();
+            var requestString = GetOrderElements(lineItems).Single().ToString();
 
             Trace.WriteLine("messageXML built");
             
@@ -557,11 +557,10 @@ namespace LorraRex.Reptile.Integration.IQRetail.Services.Syspro
             bool success = true;
             try
             {
-                // Here the status is looked for under a root element named ValidationStatus, a
-                // different path from SubmitSalesOrderXML. When it is absent, the lookup throws
-                // and the order is reported as processed.
-                validationStatus.Element("ValidationStatus").Element("Status");
-                if((validationStatus.Element("ValidationStatus").Element("Status").Value.ToString() == "Failed"))
+                // The status is looked for at SalesOrders/ValidationStatus/Status, as in
+                // SubmitSalesOrderXML. When it is absent, the lookup throws and the order is
+                // reported as processed.
+                if((validationStatus.Element("SalesOrders").Element("ValidationStatus").Element("Status").Value.ToString() == "Failed"))
                 {
                     success = false;
                 }

@@ -277,7 +277,7 @@ namespace LorraRex.Reptile.Integration.IQRetail.Services.Syspro
             else
             {
                 //Program uses excel files to import orders
-                string mappingfile = File.ReadAllText(@".\Config\SysproSalesOrderParamenters.txt");
+                string mappingfile = File.ReadAllText(@".\Config\SysproSalesOrderParameters.txt");
                 String filter = "Exported order*";
                 String importPath = DropboxPath.ImportsRoot.FolderPath;
 
