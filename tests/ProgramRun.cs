@@ -33,6 +33,14 @@ namespace IQRetail.Tests
             {
                 Directory.CreateDirectory(Path.Combine(Home, "Dropbox", subFolder));
             }
+            if (erpType == "Palladium")
+            {
+                // Palladium reads its column maps from .\Config, as the README says to set up.
+                foreach (var map in Directory.GetFiles(Path.Combine(Home, "Config", "Palladium")))
+                {
+                    File.Copy(map, Path.Combine(Home, "Config", Path.GetFileName(map)), true);
+                }
+            }
             Set("ERPType", erpType);
             foreach (var setting in settings ?? new Dictionary<string, string>())
             {

@@ -1,7 +1,7 @@
 // Stand-in for Palladium's integration assembly (PallIntegration.dll of a Palladium install),
 // which is not on this machine. It answers from files: the folder PALLADIUM_DATA (the start
 // script defaults it to stubs/PallIntegration/data) holds one subfolder per company number, with
-// customers.xml, inventoryItems.xml, salesOrders.xml and salesInvoices.xml; processed documents
+// customers.xml, inventoryItems.xml, salesOrders.xml, salesInvoices.xml and salesReps.xml; processed documents
 // are stored under Processed/.
 using System;
 using System.Globalization;
@@ -34,6 +34,11 @@ namespace PalladiumSoftware.Integration
         public string GetInventoryItems(string company, string filterXml)
         {
             return Filter(company, "inventoryItems.xml", filterXml, "inventoryItem", "partNumber");
+        }
+
+        public string GetSalesReps(string company)
+        {
+            return Company.Load(company, "salesReps.xml").ToString();
         }
 
         public string GetSalesOrders(string company, DateTime fromDate, DateTime toDate)

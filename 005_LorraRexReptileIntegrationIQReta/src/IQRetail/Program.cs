@@ -144,6 +144,7 @@ namespace IQRetail
             if ("/salesreps".Equals(args[0], StringComparison.OrdinalIgnoreCase))
             {
                 OpenConsole(args);
+                TestSalesReps();
                 return;
             }
             if ("/orders".Equals(args[0], StringComparison.OrdinalIgnoreCase))
@@ -398,6 +399,16 @@ namespace IQRetail
             }
         }
 
+        void TestSalesReps()
+        {
+            if (ServiceConfiguration.ERPType == "Palladium")
+            {
+                CallPalladiumService(s => s.ExportPalladiumSalesReps(DateTime.Now));
+            }
+            else
+                throw new InvalidOperationException("This method is not supported by the currently configured ERP Type");
+        }
+
         void TestProductsIter()
         {
             if (ServiceConfiguration.ERPType == "IQRetail")
@@ -512,11 +523,11 @@ namespace IQRetail
                 case "Palladium":
                     if (ServiceConfiguration.OrderIntegrationType == "SalesOrders")
                     {
-                        CallPalladiumService(s => s.ImportPalladiumSalesDocuments(DateTime.Now, "Order"));
+                        CallPalladiumService(s => s.ImportPalladSalesDocumentsViaTextFile(DateTime.Now, "Order"));
                     }
                     else if (ServiceConfiguration.OrderIntegrationType == "SalesInvoices")
                     {
-                        CallPalladiumService(s => s.ImportPalladiumSalesDocuments(DateTime.Now, "Invoice"));
+                        CallPalladiumService(s => s.ImportPalladSalesDocumentsViaTextFile(DateTime.Now, "Invoice"));
                     }
                     break;
                 default:

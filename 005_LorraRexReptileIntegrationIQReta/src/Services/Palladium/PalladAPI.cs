@@ -72,6 +72,15 @@ namespace LorraRex.Reptile.Integration.IQRetail.Services.Palladium
             return XDocument.Parse(stockDelta);
         }
 
+        public XDocument RequestSalesReps()
+        {
+            Trace.WriteLine("Requesting Sales Rep Data");
+
+            var salesReps = new Enquiries().GetSalesReps(ServiceConfiguration.CompanyNumber);
+
+            return XDocument.Parse(salesReps);
+        }
+
         public XDocument RequestSalesOrders(DateTime fromDate, DateTime toDate)
         {
             Trace.WriteLine("Requesting Sales Order Data");

@@ -49,6 +49,12 @@ namespace LorraRex.Reptile.Integration.IQRetail.Services.Palladium
             }
 		}
 
+		//Sales Reps
+		public void ExportPalladiumSalesReps(DateTime exportTime)
+		{
+			Export(PalladAPI.RequestSalesReps(), pallMainAttribute: "salesRepEnquiries", pallRootAttribute: "salesRep", mappingFileName: "SalesReps", exportFileName: "SalesReps", exportTime: exportTime);
+		}
+
 		//Sales Orders
 		public void ExportPalladiumSalesOrders(DateTime exportTime)
 		{
@@ -121,10 +127,10 @@ namespace LorraRex.Reptile.Integration.IQRetail.Services.Palladium
 				switch (documentType.ToLower())
 				{
 					case "invoice":
-						result =  salesdocuments.ProcessSalesOrders(ServiceConfiguration.CompanyNumber, pallDocument);
+						result =  salesdocuments.ProcessSalesInvoices(ServiceConfiguration.CompanyNumber, pallDocument);
 						break;
 					case "order":
-						result = salesdocuments.ProcessSalesInvoices(ServiceConfiguration.CompanyNumber, pallDocument);
+						result = salesdocuments.ProcessSalesOrders(ServiceConfiguration.CompanyNumber, pallDocument);
 						break;
 					case "quote":
 						result = salesdocuments.ProcessSalesQuotes(ServiceConfiguration.CompanyNumber, pallDocument);
