@@ -66,6 +66,23 @@ namespace IQRetail.Tests
         /// </summary>
         public string Run(params string[] arguments)
         {
+            using (var process = Start(arguments))
+            {
+                var error = process.StandardError.ReadToEndAsync();
+                var output = process.StandardOutput.ReadToEnd();
+                if (!process.WaitForExit(120000))
+                {
+                    process.Kill();
+                }
+                return output + error.Result;
+            }
+        }
+
+        /// <summary>
+        /// The start script running, its output redirected.
+        /// </summary>
+        public Process Start(params string[] arguments)
+        {
             var start = new ProcessStartInfo("bash", string.Join(" ", new[] { Path.Combine(Root, "iqretail") }.Concat(arguments).Select(a => "\"" + a + "\"")))
             {
                 UseShellExecute = false,
@@ -77,17 +94,9 @@ namespace IQRetail.Tests
             start.EnvironmentVariables["IQ_API_DATA"] = Path.Combine(Data, "IQEntAPI");
             start.EnvironmentVariables["ENCORE_DATA"] = Path.Combine(Data, "Encore");
             start.EnvironmentVariables["PALLADIUM_DATA"] = Path.Combine(Data, "PallIntegration");
-            using (var process = Process.Start(start))
-            {
-                process.StandardInput.Close();
-                var error = process.StandardError.ReadToEndAsync();
-                var output = process.StandardOutput.ReadToEnd();
-                if (!process.WaitForExit(120000))
-                {
-                    process.Kill();
-                }
-                return output + error.Result;
-            }
+            var process = Process.Start(start);
+            process.StandardInput.Close();
+            return process;
         }
 
         static void Copy(string from, string to, params string[] leftOut)
