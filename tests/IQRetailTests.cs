@@ -1,7 +1,6 @@
 using System.Collections.Generic;
 using System.IO;
 using System.Linq;
-using LorraRex.Core.OpenXML.BasicTable;
 using Xunit;
 
 namespace IQRetail.Tests
@@ -11,19 +10,6 @@ namespace IQRetail.Tests
     /// </summary>
     public class IQRetailTests
     {
-        /// <summary>
-        /// The header row and the rows of a written workbook's sheet.
-        /// </summary>
-        public static List<object[]> Sheet(string path, out string[] header)
-        {
-            using (var stream = File.OpenRead(path))
-            using (var reader = new ExcelBasicTableReader(stream) { FirstRowContainsHeader = true })
-            {
-                header = reader.Columns.Select(c => c.Name).ToArray();
-                return reader.RowValues.Select(r => r.Cast<object>().ToArray()).ToList();
-            }
-        }
-
         [Fact]
         public void CustomersExportHasARowPerDebtorWithItsRepresentativeAndAddress()
         {
@@ -31,7 +17,7 @@ namespace IQRetail.Tests
             {
                 program.Run("/customers");
                 string[] header;
-                var rows = Sheet(program.Dropbox("Imports", "Customers.xlsx"), out header);
+                var rows = program.Sheet("Customers.xlsx", out header);
 
                 Assert.Equal(new[] { "Customer code", "Name", "Address", "Telephone", "Credit limit", "Balance", "Sales rep", "Delivery address" }, header);
                 Assert.Equal(new[] { "CASH01", "TRADE02", "SPAR03" }, rows.Select(r => r[0]));
@@ -50,7 +36,7 @@ namespace IQRetail.Tests
                     File.Delete(program.Dropbox("Imports", "Products.xlsx"));
                     program.Run(command);
                     string[] header;
-                    var rows = Sheet(program.Dropbox("Imports", "Products.xlsx"), out header);
+                    var rows = program.Sheet("Products.xlsx", out header);
 
                     Assert.Equal(new[] { "Code", "Name", "Department", "Barcode", "Pack size", "Price", "On hand" }, header);
                     Assert.Equal(new[] { "1001", "1002", "2001", "2002" }, rows.Select(r => r[0]));
@@ -83,7 +69,7 @@ namespace IQRetail.Tests
             {
                 program.Run("/stockLevels");
                 string[] header;
-                var rows = Sheet(program.Dropbox("Imports", "StockLevels.xlsx"), out header);
+                var rows = program.Sheet("StockLevels.xlsx", out header);
 
                 Assert.Equal(columns, header);
                 Assert.Equal(4, rows.Count);
@@ -100,7 +86,7 @@ namespace IQRetail.Tests
             {
                 program.Run(command);
                 string[] header;
-                var rows = Sheet(program.Dropbox("Imports", file), out header);
+                var rows = program.Sheet(file, out header);
 
                 Assert.Equal(documents, rows.Select(r => r[0]));
                 Assert.Equal(products, rows.Select(r => r[3]));
@@ -120,7 +106,7 @@ namespace IQRetail.Tests
             {
                 program.Run(command);
                 string[] header;
-                var rows = Sheet(program.Dropbox("Imports", file), out header);
+                var rows = program.Sheet(file, out header);
 
                 Assert.Equal(command == "/dealsbyitemized" ? 3 : 2, rows.Count);
                 Assert.Equal(new object[] { firstKey, secondKey }, rows[0].Take(2));

@@ -16,11 +16,6 @@ namespace IQRetail.Tests
     {
         static readonly string Samples = Path.Combine(ProgramRun.Root, "samples", "Palladium");
 
-        static List<object[]> Sheet(ProgramRun program, string file, out string[] header)
-        {
-            return IQRetailTests.Sheet(program.Dropbox("Imports", file), out header);
-        }
-
         static void Drop(ProgramRun program, string sample, string name)
         {
             File.Copy(Path.Combine(Samples, sample), program.Dropbox("Exports", name));
@@ -38,7 +33,7 @@ namespace IQRetail.Tests
             {
                 program.Run("/customers");
                 string[] header;
-                var rows = Sheet(program, "Customers.xlsx", out header);
+                var rows = program.Sheet("Customers.xlsx", out header);
 
                 Assert.Equal(new[] { "Customer code", "Name", "Street", "City", "Terms", "Ship to", "Ship to street", "Ship to city" }, header);
                 Assert.Equal(new[] { "C1001|Main shop", "C1001|Depot", "C1002|", "C1003|" }, rows.Select(r => r[0] + "|" + r[5]));
@@ -56,11 +51,11 @@ namespace IQRetail.Tests
                 program.Run("/salesreps");
                 string[] header;
 
-                Assert.Equal(new object[] { "P-300", "Gloves box of 100", "Protective", "BOX", "ZERO", 95.0 }, Sheet(program, "Products.xlsx", out header)[2]);
-                Assert.Equal(new[] { "P-100|150|30", "P-200|80|0", "P-300|40|25" }, Sheet(program, "StockLevels.xlsx", out header).Select(r => string.Join("|", r)));
+                Assert.Equal(new object[] { "P-300", "Gloves box of 100", "Protective", "BOX", "ZERO", 95.0 }, program.Sheet("Products.xlsx", out header)[2]);
+                Assert.Equal(new[] { "P-100|150|30", "P-200|80|0", "P-300|40|25" }, program.Sheet("StockLevels.xlsx", out header).Select(r => string.Join("|", r)));
                 Assert.Equal(new[] { "Code", "MAIN", "STORE2" }, header);
                 Assert.Equal(new[] { "R01|Thandi Dlamini|thandi@example.com|082 555 0111", "R02|Pieter Botha|pieter@example.com|083 555 0222" },
-                    Sheet(program, "SalesReps.xlsx", out header).Select(r => string.Join("|", r)));
+                    program.Sheet("SalesReps.xlsx", out header).Select(r => string.Join("|", r)));
             }
         }
 
@@ -85,8 +80,8 @@ namespace IQRetail.Tests
                 string[] header;
 
                 Assert.Equal(new[] { "SO-501|P-100|2|49.8", "SO-501|P-200|1|18.5", "SO-501|P-200|1|18" },
-                    Sheet(program, "Orders.xlsx", out header).Select(r => string.Join("|", r[0], r[3], r[4], r[6])));
-                Assert.Equal(new[] { "IN-801|C1003|P-300" }, Sheet(program, "Invoices.xlsx", out header).Select(r => string.Join("|", r[0], r[2], r[3])));
+                    program.Sheet("Orders.xlsx", out header).Select(r => string.Join("|", r[0], r[3], r[4], r[6])));
+                Assert.Equal(new[] { "IN-801|C1003|P-300" }, program.Sheet("Invoices.xlsx", out header).Select(r => string.Join("|", r[0], r[2], r[3])));
             }
         }
 

@@ -4,6 +4,7 @@ using System.Diagnostics;
 using System.IO;
 using System.Linq;
 using System.Xml.Linq;
+using LorraRex.Core.OpenXML.BasicTable;
 
 namespace IQRetail.Tests
 {
@@ -51,6 +52,19 @@ namespace IQRetail.Tests
         public string Dropbox(params string[] path)
         {
             return Path.Combine(new[] { Home, "Dropbox" }.Concat(path).ToArray());
+        }
+
+        /// <summary>
+        /// The header row and the rows of a workbook the program wrote into Dropbox/Imports.
+        /// </summary>
+        public List<object[]> Sheet(string file, out string[] header)
+        {
+            using (var stream = File.OpenRead(Dropbox("Imports", file)))
+            using (var reader = new ExcelBasicTableReader(stream) { FirstRowContainsHeader = true })
+            {
+                header = reader.Columns.Select(c => c.Name).ToArray();
+                return reader.RowValues.Select(r => r.Cast<object>().ToArray()).ToList();
+            }
         }
 
         public void Set(string key, string value)

@@ -14,11 +14,6 @@ namespace IQRetail.Tests
     {
         static readonly string Samples = Path.Combine(ProgramRun.Root, "samples", "Syspro");
 
-        static List<object[]> Sheet(ProgramRun program, string file, out string[] header)
-        {
-            return IQRetailTests.Sheet(program.Dropbox("Imports", file), out header);
-        }
-
         [Fact]
         public void CustomersExportAddsTheDetailsOfEachCustomerThatHasThem()
         {
@@ -26,7 +21,7 @@ namespace IQRetail.Tests
             {
                 var output = program.Run("/customers");
                 string[] header;
-                var rows = Sheet(program, "Customers.xlsx", out header);
+                var rows = program.Sheet("Customers.xlsx", out header);
 
                 Assert.Equal(new[] { "Customer code", "Name", "Telephone", "Sales rep", "Area", "On hold", "Email" }, header);
                 Assert.Equal(new object[] { "0000100", "Bayside Builders", "021 555 1100", "100", "WC", "N", "accounts@bayside.example" }, rows[0]);
@@ -45,11 +40,11 @@ namespace IQRetail.Tests
                 program.Run("/stockLevels");
                 string[] header;
 
-                var products = Sheet(program, "Products.xlsx", out header);
+                var products = program.Sheet("Products.xlsx", out header);
                 Assert.Equal(new object[] { "A100", "Cement 50kg", "BAG", "BUILD", 98.5 }, products[0]);
                 Assert.Equal(3, products.Count);
 
-                var levels = Sheet(program, "StockLevels.xlsx", out header);
+                var levels = program.Sheet("StockLevels.xlsx", out header);
                 Assert.Equal(new[] { "Code", "CT", "DB" }, header);
                 Assert.Equal(new[] { "A100|120|80", "A200|14|0", "B300|35|60" }, levels.Select(r => string.Join("|", r)));
             }
@@ -69,7 +64,7 @@ namespace IQRetail.Tests
 
                 program.Run("/sales");
                 string[] header;
-                var rows = Sheet(program, Path.GetFileName(Directory.GetFiles(program.Dropbox("Imports"), "Sales*.xlsx").Single()), out header);
+                var rows = program.Sheet(Path.GetFileName(Directory.GetFiles(program.Dropbox("Imports"), "Sales*.xlsx").Single()), out header);
 
                 Assert.Equal(new[] { "000501|0000100|A100|10|985", "000501|0000100|B300|4|260", "000502|S&S01|A200|2|900" },
                     rows.Select(r => string.Join("|", r[0], r[1], r[4], r[5], r[6])));
