@@ -1,3 +1,4 @@
+using System;
 using System.Collections.Generic;
 using System.IO;
 using System.Linq;
@@ -79,7 +80,6 @@ namespace IQRetail.Tests
 
         [Theory]
         [InlineData("/sales", "Sales.xlsx", new[] { "SO0101", "SO0101", "SO0101", "SO0102" }, new[] { "1001", "2001", "2002", "1002" })]
-        [InlineData("/invoices", "Invoices.xlsx", new[] { "IN0201", "IN0202", "IN0202" }, new[] { "1001", "1002", "2001" })]
         public void SalesExportsHaveARowPerItem(string command, string file, string[] documents, string[] products)
         {
             using (var program = new ProgramRun("IQRetail"))
@@ -114,17 +114,48 @@ namespace IQRetail.Tests
         }
 
         [Fact]
-        public void SqlExportsWriteACsvPerQuery()
+        public void InvoicesExportLeavesOutTheInvoicesDatedBeforeIQInvoiceDays()
+        {
+            using (var program = new ProgramRun("IQRetail", new Dictionary<string, string> { { "IQInvoiceDays", "30" } }))
+            {
+                var file = Path.Combine(program.Data, "IQEntAPI", "001", "IQ_API_Request_Document_Invoice.xml");
+                File.WriteAllText(file, File.ReadAllText(file)
+                    .Replace("2026-12-05", DateTime.Today.AddDays(-31).ToString("yyyy-MM-dd"))
+                    .Replace("2026-12-07", DateTime.Today.AddDays(-29).ToString("yyyy-MM-dd")));
+                program.Run("/invoices");
+                string[] header;
+                var rows = program.Sheet("Invoices.xlsx", out header);
+
+                Assert.Equal(new[] { "IN0202", "IN0202" }, rows.Select(r => r[0]));
+                Assert.Equal(new[] { "1002", "2001" }, rows.Select(r => r[3]));
+            }
+        }
+
+        [Fact]
+        public void SqlExportsWriteTheColumnsAndRowsEachQuerySelects()
         {
             using (var program = new ProgramRun("IQRetail"))
             {
+                File.WriteAllText(Path.Combine(program.Home, "Config", "SQLQueries.txt"),
+                    "SELECT CODE FROM STOCK;Codes.csv;\nSELECT CODE, DESCRIPTION FROM STOCK WHERE ONHAND = 0;Empty.csv");
                 program.Run("/sqlexports");
 
-                foreach (var file in new[] { "StockOnHand.csv", "StockInStore.csv" })
-                {
-                    var lines = File.ReadAllLines(program.Dropbox("Imports", file));
-                    Assert.Equal(new[] { "CODE,DESCRIPTION,ONHAND", "1001,Rooibos Tea 80s,40", "1002,Instant Coffee 200g,18", "2001,White Sugar 2kg,55" }, lines);
-                }
+                Assert.Equal(new[] { "CODE", "1001", "1002", "2001", "2002" }, File.ReadAllLines(program.Dropbox("Imports", "Codes.csv")));
+                Assert.Equal(new[] { "CODE,DESCRIPTION", "2002,Maize Meal 5kg" }, File.ReadAllLines(program.Dropbox("Imports", "Empty.csv")));
+            }
+        }
+
+        [Fact]
+        public void AnSqlErrorIsReportedAndWritesNoCsv()
+        {
+            using (var program = new ProgramRun("IQRetail"))
+            {
+                File.WriteAllText(Path.Combine(program.Home, "Config", "SQLQueries.txt"), "SELECT CODE FROM NOSUCH;Bad.csv");
+                var output = program.Run("/sqlexports");
+
+                Assert.Contains("Code: 6", output);
+                Assert.Contains("no such table: NOSUCH", output);
+                Assert.False(File.Exists(program.Dropbox("Imports", "Bad.csv")));
             }
         }
 
