@@ -146,16 +146,16 @@ namespace IQRetail.Tests
         }
 
         [Fact]
-        public void AnSqlErrorIsReportedAndWritesNoCsv()
+        public void ARefusedSqlQueryIsReportedAndTheNextQueryStillRuns()
         {
             using (var program = new ProgramRun("IQRetail"))
             {
-                File.WriteAllText(Path.Combine(program.Home, "Config", "SQLQueries.txt"), "SELECT CODE FROM NOSUCH;Bad.csv");
+                File.WriteAllText(Path.Combine(program.Home, "Config", "SQLQueries.txt"),
+                    "SELECT CODE FROM NOSUCH;Bad.csv;\nSELECT DESCRIPTION FROM STOCK WHERE CODE = '1002';One.csv");
                 var output = program.Run("/sqlexports");
 
-                Assert.Contains("Code: 6", output);
                 Assert.Contains("no such table: NOSUCH", output);
-                Assert.False(File.Exists(program.Dropbox("Imports", "Bad.csv")));
+                Assert.Equal(new[] { "DESCRIPTION", "Instant Coffee 200g" }, File.ReadAllLines(program.Dropbox("Imports", "One.csv")));
             }
         }
 

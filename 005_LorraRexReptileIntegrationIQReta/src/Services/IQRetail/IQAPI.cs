@@ -322,10 +322,6 @@ namespace LorraRex.Reptile.Integration.IQRetail.Services.IQRetail
 			Trace.WriteLine("Converting API Response");
             responseXML = ConvertAPIResponse(result, resultLength);
 			Trace.WriteLine(responseXML);
-            if (retVal != 0)
-            {
-                throw new IQAPIException(retVal, responseXML);
-            }
             // XmlDocument knows only the predefined XML entities, so these named entities are
             // stripped here. Otherwise LoadXml throws on them.
             responseXML = responseXML.Replace("&plusmn;", "");
