@@ -21,6 +21,8 @@ namespace IQRetail.Tests
             public readonly List<ISchedule> Schedules = new List<ISchedule>();
             public ScheduleActionResult Result = ScheduleActionResult.Reschedule;
             public readonly SemaphoreSlim Done = new SemaphoreSlim(0);
+            /// <summary>When set, DoAction waits for it, so the job stays running.</summary>
+            public SemaphoreSlim Gate;
 
             public QueuedTimesAction Add(string name, params DateTime[] times)
             {
@@ -29,7 +31,7 @@ namespace IQRetail.Tests
             }
 
             public ICollection<ISchedule> GetSchedules() { return Schedules; }
-            public ScheduleActionResult DoAction(IScheduleKey key, DateTime actionTime) { return Result; }
+            public ScheduleActionResult DoAction(IScheduleKey key, DateTime actionTime) { if (Gate != null) Gate.Wait(); return Result; }
             public IScheduleDescription GetDescription(IScheduleKey key) { return new BasicScheduleDescription(key); }
 
             public void ActionStarted(DateTime actionTime, IScheduleKey scheduleKey) { }
@@ -126,6 +128,77 @@ namespace IQRetail.Tests
                     Thread.Sleep(100);
                 }
                 Assert.Empty(scheduler.GetSchedule());
+            }
+        }
+
+        [Fact]
+        public void TheTimerIsArmedAfterAStopAndStartAndForASlotMonthsAway()
+        {
+            var slot = InAnHour();
+            var action = new QueuedTimesAction().Add("hourly", slot);
+
+            using (var scheduler = new Scheduler())
+            {
+                scheduler.Start();
+                scheduler.ReloadSchedules(action);
+                scheduler.Stop();
+                scheduler.Start();
+                scheduler.ReloadSchedules(action);
+                Assert.True(scheduler.IsEnabled);
+                Assert.Equal(slot, scheduler.NextDueTime);
+            }
+
+            using (var scheduler = new Scheduler())
+            {
+                scheduler.Start();
+                scheduler.ReloadSchedules(new QueuedTimesAction().Add("monthly", slot.AddDays(60)));
+                Assert.True(scheduler.IsEnabled);
+                Assert.Equal(int.MaxValue, scheduler.TimerInterval);
+            }
+        }
+
+        [Fact]
+        public void AReloadDropsTheSchedulesItsActionNoLongerHas()
+        {
+            var slot = InAnHour();
+            var action = new QueuedTimesAction().Add("kept", slot).Add("removed", slot.AddMinutes(1));
+
+            using (var scheduler = new Scheduler())
+            {
+                scheduler.Start();
+                scheduler.ReloadSchedules(action);
+                action.Schedules.RemoveAt(1);
+                scheduler.ReloadSchedules(action);
+
+                Assert.Equal(new[] { "kept" }, scheduler.GetSchedule().Values.SelectMany(s => s).Select(d => d.ActionName));
+            }
+        }
+
+        [Fact]
+        public void ASlotThatFiresWhileItsJobStillRunsSkipsItAndArmsTheNextSlot()
+        {
+            var later = InAnHour();
+            var busy = new QueuedTimesAction { Gate = new SemaphoreSlim(0) };
+            busy.Add("busy", later, DateTime.Now.AddMilliseconds(500), later.AddHours(1));
+            var other = new QueuedTimesAction().Add("later", later);
+
+            using (var scheduler = new Scheduler())
+            {
+                scheduler.Start();
+                scheduler.ReloadSchedules(other);
+                scheduler.ReloadSchedules(busy);
+                scheduler.RunNow(new BasicScheduleKey("busy", 1));
+                // The running job is queued again, in a slot that fires 2.5 seconds from now.
+                scheduler.ReloadSchedules(busy);
+                var slot = scheduler.NextDueTime;
+                for (var i = 0; i < 100 && scheduler.NextDueTime == slot; i++)
+                {
+                    Thread.Sleep(100);
+                }
+
+                Assert.Equal(later, scheduler.NextDueTime);
+                Assert.True(scheduler.IsEnabled);
+                busy.Gate.Release();
             }
         }
 

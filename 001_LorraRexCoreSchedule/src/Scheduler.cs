@@ -73,7 +73,7 @@ namespace LorraRex.Core.Schedule {
 
 		/// <summary>
 		/// A null action reloads every exported action; otherwise only that action's schedules are
-		/// replaced and the rest are kept.
+		/// replaced, those it no longer returns are dropped, and the rest are kept.
 		/// </summary>
 		public void ReloadSchedules(IScheduledAction reloadScheduledAction) {
 			lock (sync) {
@@ -88,7 +88,7 @@ namespace LorraRex.Core.Schedule {
 				IDictionary<IScheduleKey, ISchedule> schedules;
 				if (reloadScheduledAction != null) {
 					var reloadedSchedules = reloadScheduledAction.GetSchedules().ToDictionary(s => s.Key);
-					schedules = allSchedules.Where(s => !reloadedSchedules.ContainsKey(s.Key)).Concat(reloadedSchedules).ToDictionary(s => s.Key, s => s.Value);
+					schedules = allSchedules.Where(s => s.Value.ScheduledAction != reloadScheduledAction && !reloadedSchedules.ContainsKey(s.Key)).Concat(reloadedSchedules).ToDictionary(s => s.Key, s => s.Value);
 				} else {
 					schedules = AppFactory.Instance.GetExportedValues<IScheduledAction>().SelectMany(a => a.GetSchedules()).ToDictionary(s => s.Key);
 				}
@@ -153,10 +153,12 @@ namespace LorraRex.Core.Schedule {
 					// of 2500 ms.
 					var interval = (timerDueTime - DateTime.Now).TotalMilliseconds + 2000;
 
+					// The timer takes at most int.MaxValue ms (about 24.8 days); a later slot gets
+					// that interval with no due time armed, so the wake-up only re-arms.
 					if (interval > 0) {
 						timer.Stop();
-						currentTimerDueTime = timerDueTime;
-						timer.Interval = interval;
+						currentTimerDueTime = interval > int.MaxValue ? default(DateTime) : timerDueTime;
+						timer.Interval = Math.Min(interval, int.MaxValue);
 						timer.Start();
 						LastIntervalSetTime = DateTime.Now;
 						return;
@@ -185,6 +187,8 @@ namespace LorraRex.Core.Schedule {
 			lock (sync) {
 				var timer = this.timer;
 				this.timer = null;
+				// The next Start makes a timer that is not armed, so no slot counts as armed.
+				currentTimerDueTime = default(DateTime);
 
 				if (timer != null) {
 					timer.Stop();
@@ -220,6 +224,10 @@ namespace LorraRex.Core.Schedule {
 			var operationContextTokenProvider = scheduleKey as IOperationContextTokenProvider;
 			var scheduledAction = schedule.ScheduledAction;
 
+			// A reload may queue a job that is still running; it is left out of this slot, and
+			// its CompleteTask queues it again.
+			if (runningTasks.ContainsKey(scheduleKey)) return;
+
 			// Exceptions are logged and the job keeps its schedule; CompleteTask always runs so
 			// the key is released.
 			Action action = () => {
@@ -228,7 +236,9 @@ namespace LorraRex.Core.Schedule {
 				try {
 					result = scheduledAction.DoAction(scheduleKey, actionTime);
 				} catch (Exception e) {
-					GetLogger(schedule).UnhandledException(scheduleKey, e);
+					lock (sync) {
+						GetLogger(schedule).UnhandledException(scheduleKey, e);
+					}
 				} finally {
 					CompleteTask(scheduleKey, result);
 				}
