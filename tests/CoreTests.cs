@@ -1,5 +1,6 @@
 using System;
 using System.Collections.Generic;
+using System.Linq;
 using System.Security.Principal;
 using LorraRex.Core.Caching;
 using LorraRex.Core.Operations;
@@ -57,6 +58,42 @@ namespace IQRetail.Tests
                 Assert.Equal("XYZ2", cache["xyz"]);
                 Assert.Equal(new[] { "abc", "xyz" }, calls);
             }
+        }
+
+        [Fact]
+        public void EqualityHelpersTellANullFromAnObjectAndHashANullMember()
+        {
+            Assert.False(OperatorOverloading.OperatorEquals(null, "a"));
+            Assert.True(OperatorOverloading.OperatorEquals(null, null));
+
+            var customers = new[] { new Customer(), new Customer(), new Customer { Name = "ann" } };
+            Assert.Equal(2, customers.Distinct(SingleMemberEqualityComparer.For<Customer, string>(c => c.Name)).Count());
+        }
+
+        [Fact]
+        public void CombinedPredicatesRunInTheirGivenOrderSoAGuardComesFirst()
+        {
+            var named = new AndPredicatesTogether<Customer>(c => c != null, c => c.Name.Length > 0).GetCombinedExpression().Compile();
+
+            Assert.False(named(null));
+            Assert.True(named(new Customer { Name = "ann" }));
+        }
+
+        [Fact]
+        public void SelectorsOfAnyResultTypeEnumerateAsObjectSelectors()
+        {
+            var selectors = new ExpressionsCollectionBuilder<Customer>().Add(c => c.Balance).Add(c => c.Name).ToList();
+
+            Assert.Equal(new object[] { 2.5m, "ann" }, selectors.Select(s => s.Compile()(new Customer { Name = "ann", Balance = 2.5m })));
+        }
+
+        [Fact]
+        public void AnUnknownTypeNameIsAFailedParse()
+        {
+            Type type;
+            Assert.False(PrimitivesParser.Get<Type>()("No.Such.Type", out type));
+            Assert.True(PrimitivesParser.Get<Type>()("System.String", out type));
+            Assert.Equal(typeof(string), type);
         }
 
         [Fact]

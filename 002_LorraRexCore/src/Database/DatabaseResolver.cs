@@ -9,6 +9,8 @@ namespace LorraRex.Core.Database
 	public abstract class DatabaseResolver : IDatabaseResolver
 	{
 		private Dictionary<string, string> connectionStrings = new Dictionary<string, string>();
+		// StoreConnectionString swaps the dictionary, so writers lock this fixed object instead.
+		private readonly object sync = new object();
 		
 		protected abstract string MakeDatabaseKey(string database);
 		protected abstract string BuildConnectionString(string database);
@@ -28,7 +30,7 @@ namespace LorraRex.Core.Database
             string key = MakeDatabaseKey(database);
             if (!connectionStrings.ContainsKey(key))
             {
-                lock (connectionStrings)
+                lock (sync)
                 {
                     if (!connectionStrings.ContainsKey(key))
                         StoreConnectionString(key, null);// Creates an entry of null for GetConnectionString to fill
@@ -44,7 +46,7 @@ namespace LorraRex.Core.Database
             string result = connectionStrings[databaseKey];
             if (result == null)
             {
-                lock (connectionStrings)
+                lock (sync)
                 {
                     result = connectionStrings[databaseKey];
                     if (result == null)

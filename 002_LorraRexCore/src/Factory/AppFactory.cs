@@ -11,6 +11,7 @@ namespace LorraRex.Core.Factory
 		public const string AppFactoryContractName = "AppFactory";
 
 		private static MefFactory appFactory = null;
+		private static readonly object appFactoryLock = new object();
 		/// <summary>
 		/// The first read resolves the factory from configuration and keeps it for later reads.
 		/// </summary>
@@ -19,10 +20,14 @@ namespace LorraRex.Core.Factory
             get
             {
                 // When the "Factory" setting is missing or blank, GetFactoryFromConfig returns
-                // null and reading Container throws NullReferenceException.
-                var factory = appFactory ?? GetFactoryFromConfig();
-                appFactory = factory;
-                return factory.Container;
+                // null and reading Container throws NullReferenceException. The lock makes the
+                // first reads of several threads share one factory.
+                lock (appFactoryLock)
+                {
+                    var factory = appFactory ?? GetFactoryFromConfig();
+                    appFactory = factory;
+                    return factory.Container;
+                }
             }
 		}
 

@@ -106,9 +106,8 @@ namespace LorraRex.Core.Repository
 
         public void Add(System.Collections.IEnumerable newEntities)
         {
-            // This is a reference cast, not a conversion: the sequence itself must implement
-            // IEnumerable of TEntity, so a plain ArrayList of entities fails.
-            typedRepository.Add((IEnumerable<TEntity>)newEntities);
+            // Each element is cast, so a plain ArrayList of entities works too.
+            typedRepository.Add(newEntities.Cast<TEntity>());
         }
 
         public void Delete(object entity)

@@ -60,9 +60,12 @@ namespace LorraRex.Core.Support
             {
                 return minValue;
             }
-            // Modulo causes a slight bias toward lower values unless the range divides 2^31. A
-            // range wider than int.MaxValue overflows the subtraction.
-            return minValue + Next() % (maxValue - minValue);
+            // The range is taken in 64 bits, so one wider than int.MaxValue doesn't overflow, and
+            // so is the random number, which leaves the modulo's bias toward lower values below
+            // 2^-31.
+            byte[] bytes = new byte[8];
+            NextBytes(bytes);
+            return (int)(minValue + (BitConverter.ToInt64(bytes, 0) & long.MaxValue) % ((long)maxValue - minValue));
         }
 
         /// <summary>

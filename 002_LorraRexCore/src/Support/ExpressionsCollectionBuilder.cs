@@ -26,9 +26,9 @@ namespace LorraRex.Core.Support
 
         public IEnumerator<Expression<Func<T, object>>> GetEnumerator()
         {
-            // Cast is a reference cast, so a lambda added through Add<TValue> with TValue other
-            // than object makes enumeration throw InvalidCastException.
-            return this.expressions.Cast<Expression<Func<T, object>>>().GetEnumerator();
+            // A lambda added through Add<TValue> with TValue other than object is rebuilt with its
+            // body converted to object, as the compiler writes such a selector.
+            return this.expressions.Select(e => e as Expression<Func<T, object>> ?? Expression.Lambda<Func<T, object>>(Expression.Convert(e.Body, typeof(object)), e.Parameters)).GetEnumerator();
         }
         System.Collections.IEnumerator IEnumerable.GetEnumerator()
         {

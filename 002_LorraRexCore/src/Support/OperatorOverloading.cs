@@ -21,7 +21,7 @@ namespace LorraRex.Core.Support
         {
             //We try and use the not null one as the one compared upon
             //(the one that would usually appear to the right except in the case operating with string literal)
-            x = x ?? y;
+            if (x == null) { x = y; y = null; }
             // After the swap, x is null only when both were null, which counts as equal; otherwise
             // Equals runs on the non-null side and gets the other, possibly null.
             return (x == null) ? true : x.Equals(y);

@@ -27,9 +27,9 @@ namespace LorraRex.Core.Support
             // earlier results.
             combinedParameterExpression = Expression.Parameter(parameterType, "a");
             Expression exp = null;
-            // Reversed so folding as combine(accumulated, next) still yields the predicates in
-            // their given order... no: for p1,p2,p3 the result is (p3 op p2) op p1.
-            foreach (var predicate in predicates.Reverse())
+            // Folded as combine(accumulated, next), so the predicates keep their given order: for
+            // p1,p2,p3 the result is (p1 op p2) op p3, and an earlier guard is evaluated first.
+            foreach (var predicate in predicates)
             {
                 // Only the first parameter is replaced; other parameters pass through unchanged.
                 currentParameterExpression = predicate.Parameters[0];

@@ -65,10 +65,10 @@ namespace LorraRex.Core.Support
         {
             try
             {
-                // Type.GetType returns null for an unknown name without throwing, and this still
-                // reports success, so true may come with a null type.
+                // Type.GetType returns null for an unknown name without throwing, which is reported
+                // as a failed parse.
                 value = Type.GetType(text);
-                return true;
+                return value != null;
             }
             catch { }
             value = null;

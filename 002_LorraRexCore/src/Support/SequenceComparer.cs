@@ -24,25 +24,26 @@ namespace LorraRex.Core.Support
             if (xIsNull)
                 return 0;
 
-            // The enumerators are not disposed.
-            var reader1 = x.GetEnumerator();
-            var reader2 = y.GetEnumerator();
-
-            bool moreInSequence1 = reader1.MoveNext();
-            bool moreInSequence2 = reader2.MoveNext();
-            while (moreInSequence1 && moreInSequence2)
+            // The enumerators are disposed on every return.
+            using (var reader1 = x.GetEnumerator())
+            using (var reader2 = y.GetEnumerator())
             {
-                int comparison = comparer.Compare(reader1.Current, reader2.Current);
-                if (comparison != 0)
-                    return comparison;
-                moreInSequence1 = reader1.MoveNext();
-                moreInSequence2 = reader2.MoveNext();
-            }
+                bool moreInSequence1 = reader1.MoveNext();
+                bool moreInSequence2 = reader2.MoveNext();
+                while (moreInSequence1 && moreInSequence2)
+                {
+                    int comparison = comparer.Compare(reader1.Current, reader2.Current);
+                    if (comparison != 0)
+                        return comparison;
+                    moreInSequence1 = reader1.MoveNext();
+                    moreInSequence2 = reader2.MoveNext();
+                }
 
-            // Equal prefixes make the shorter sequence smaller: [1,2] sorts before [1,2,3].
-            if (moreInSequence1 != moreInSequence2)
-                return (moreInSequence2) ? -1 : 1;
-            return 0;
+                // Equal prefixes make the shorter sequence smaller: [1,2] sorts before [1,2,3].
+                if (moreInSequence1 != moreInSequence2)
+                    return (moreInSequence2) ? -1 : 1;
+                return 0;
+            }
         }
     }
 }

@@ -28,8 +28,8 @@ namespace LorraRex.Core.Support
 
         public override int GetHashCode(T obj)
         {
-            // A null member value throws here, whereas Equals treats two nulls as equal.
-            return MemberSelector(obj).GetHashCode();
+            // The same default comparer as Equals, so a null member value hashes too.
+            return EqualityComparer<Value>.Default.GetHashCode(MemberSelector(obj));
         }
     }
 }

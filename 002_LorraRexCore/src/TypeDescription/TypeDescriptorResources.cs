@@ -18,6 +18,7 @@ namespace LorraRex.Core.TypeDescription
     public class TypeDescriptorResources
     {
         private static TypeDescriptorResources instance;
+        private static readonly object instanceLock = new object();
 
         const BindingFlags resourcePropertyBindingFlags = BindingFlags.Public | BindingFlags.Static | BindingFlags.NonPublic;
         IList<TypeDescriptorResource> typeDescriptorResources;
@@ -25,9 +26,8 @@ namespace LorraRex.Core.TypeDescription
 
         public static TypeDescriptorResources Instance
         {
-            // The lazy singleton is not locked, so two threads can each make an instance on first
-            // access.
-            get { return instance = instance ?? new TypeDescriptorResources(); }
+            // The lock makes two threads that read it first share one instance.
+            get { lock (instanceLock) { return instance = instance ?? new TypeDescriptorResources(); } }
         }
 
         public TypeDescriptorResources()
