@@ -56,8 +56,8 @@ namespace IQRetail.Tests
         }
 
         /// <summary>
-        /// Made as another program would: shared strings, a date by its number format, a gap
-        /// between cells and an empty row, on the second of two sheets.
+        /// Made as another program would: shared strings (one with a phonetic reading), a date by
+        /// its number format, a gap between cells and an empty row, on the second of two sheets.
         /// </summary>
         static byte[] OtherProgramsWorkbook()
         {
@@ -68,6 +68,8 @@ namespace IQRetail.Tests
                 workbookPart.Workbook = new Workbook(new Sheets());
                 workbookPart.AddNewPart<SharedStringTablePart>().SharedStringTable = new SharedStringTable(
                     new[] { "ID", "Date", "Customer code", "Quantity", "ORD-1", "CASH01", "Notes sheet" }.Select(s => new SharedStringItem(new Text(s))));
+                workbookPart.SharedStringTablePart.SharedStringTable.Elements<SharedStringItem>().ElementAt(5).Append(
+                    new PhoneticRun(new Text("kyasshu")) { BaseTextStartIndex = 0, EndingBaseIndex = 6 });
                 workbookPart.AddNewPart<WorkbookStylesPart>().Stylesheet = new Stylesheet(
                     new Fonts(new Font()), new Fills(new Fill()), new Borders(new Border()),
                     new CellFormats(new CellFormat(), new CellFormat { NumberFormatId = 14, ApplyNumberFormat = true }));

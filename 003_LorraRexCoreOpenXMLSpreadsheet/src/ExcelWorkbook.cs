@@ -89,7 +89,7 @@ namespace LorraRex.Core.OpenXML.Spreadsheet
 
         /// <summary>
         /// Each shared string item may be split across several text runs; they are joined so index
-        /// n yields the full text of item n.
+        /// n yields the full text of item n. Phonetic readings are not part of that text.
         /// </summary>
         protected List<string> ReadSharedStringTableStrings(SharedStringTable sharedStringTable)
         {
@@ -100,7 +100,7 @@ namespace LorraRex.Core.OpenXML.Spreadsheet
 
             foreach (var item in sharedStringTable.Descendants<SharedStringItem>())
             {
-                var texts = item.Descendants<Text>().Select(t => t.InnerText);
+                var texts = item.Descendants<Text>().Where(t => !(t.Parent is PhoneticRun)).Select(t => t.InnerText);
                 values.Add(string.Join("", texts));
             }
 

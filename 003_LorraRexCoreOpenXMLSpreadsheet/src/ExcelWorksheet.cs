@@ -138,8 +138,9 @@ namespace LorraRex.Core.OpenXML.Spreadsheet
             }
 
             Type targetType = GetCellValueDataType(cell);
+            // A date-typed cell holds ISO 8601 text; a date by number format holds a serial number.
             if (targetType == typeof(DateTime))
-                return DateTime.FromOADate(double.Parse(strValue, CultureInfo.InvariantCulture));
+                return cell.DataType != null && cell.DataType == CellValues.Date ? DateTime.Parse(strValue, CultureInfo.InvariantCulture) : DateTime.FromOADate(double.Parse(strValue, CultureInfo.InvariantCulture));
             if (targetType == typeof(bool))
                 return strValue == "1";
 

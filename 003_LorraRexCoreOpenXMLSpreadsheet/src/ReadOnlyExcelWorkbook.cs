@@ -48,7 +48,7 @@ namespace LorraRex.Core.OpenXML.Spreadsheet
         protected override Stylesheet GetStylesheet()
         {
             return ExcelHelpers.AssertExists(
-                Workbook.WorkbookPart.WorkbookStylesPart.Stylesheet);
+                ExcelHelpers.AssertExists(Workbook.WorkbookPart.WorkbookStylesPart).Stylesheet);
         }
 
         /// <summary>
