@@ -51,12 +51,13 @@ namespace LorraRex.Core.Service.Logging
             {
                 // The source is the configured service name, which is expected to be registered as
                 // an event source, usually during install.
-                var eventLog = new EventLog
+                using (var eventLog = new EventLog
                     {
                         Source = eventSource
-                    };
-
-                eventLog.WriteEntry(logEntry.Message, entryType);
+                    })
+                {
+                    eventLog.WriteEntry(logEntry.Message, entryType);
+                }
             }
             catch (Exception e)
             {
