@@ -75,17 +75,20 @@ namespace IQRetail.Tests
         }
 
         [Fact]
-        public void AnOrderForACustomerTheBackEndRejectsIsFiledAsFailedWithItsError()
+        public void AnOrderForACustomerTheBackEndRejectsOrMalformedIsFiledAsFailedWithItsError()
         {
             using (var program = new ProgramRun("IQRetail", new Dictionary<string, string> { { "UseXMLforOrders", "true" } }))
             {
                 File.WriteAllText(program.Dropbox("Exports", "Exported order HB9999.xml"),
                     File.ReadAllText(Path.Combine(Samples, "Exported order HB1001.xml")).Replace("SPAR03", "NOBODY"));
-                program.Run("/orders");
+                File.WriteAllText(program.Dropbox("Exports", "Exported order HB9998.xml"), "<Sales_Order>");
+                program.Run("/orders", "/cmd");
 
                 Assert.True(File.Exists(program.Dropbox("Exports", "FailedOrderImports", "Exported order HB9999.xml")));
                 var error = File.ReadAllText(program.Dropbox("Exports", "FailedOrderImports", "Exported order HB9999.xmlError.txt"));
                 Assert.Contains("Debtor account not found: NOBODY", error);
+                Assert.True(File.Exists(program.Dropbox("Exports", "FailedOrderImports", "Exported order HB9998.xmlError.txt")));
+                Assert.Empty(Directory.GetFiles(program.Dropbox("Exports", "InProgress")));
                 Assert.Empty(Submitted(program, "IQ_API_Submit_Document_Sales_Order"));
             }
         }
@@ -103,6 +106,11 @@ namespace IQRetail.Tests
                 Assert.Equal("TRADE02", (string)quote.Descendants("Debtor_Account").Single());
                 Assert.Equal(new[] { "1002", "2001" }, Items(quote, "Stock_Code"));
                 Assert.Equal(1629.9, (double)quote.Descendants("Document_Total").Single(), 6);
+
+                program.Set("UseXMLforOrders", "true");
+                File.WriteAllText(program.Dropbox("Exports", "Exported quote HB2009.xml"), "<Sales_Quote>");
+                program.Run("/quotes");
+                Assert.True(File.Exists(program.Dropbox("Exports", "FailedQuoteImports", "Exported quote HB2009.xmlError.txt")));
             }
         }
 

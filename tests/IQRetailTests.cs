@@ -2,6 +2,7 @@ using System;
 using System.Collections.Generic;
 using System.IO;
 using System.Linq;
+using System.Text.RegularExpressions;
 using Xunit;
 
 namespace IQRetail.Tests
@@ -16,14 +17,19 @@ namespace IQRetail.Tests
         {
             using (var program = new ProgramRun("IQRetail"))
             {
+                // A Boolean column whose element only CASH01 has.
+                File.AppendAllText(Path.Combine(program.Home, "Config", "Customers.txt"), "Boolean\tOn_Hold\tOn hold\n");
+                var debtors = Path.Combine(program.Data, "IQEntAPI", "001", "IQ_API_Request_Debtor.xml");
+                File.WriteAllText(debtors, File.ReadAllText(debtors).Replace("<Debtor_Account>CASH01</Debtor_Account>", "<Debtor_Account>CASH01</Debtor_Account><On_Hold>true</On_Hold>"));
                 program.Run("/customers");
                 string[] header;
                 var rows = program.Sheet("Customers.xlsx", out header);
 
-                Assert.Equal(new[] { "Customer code", "Name", "Address", "Telephone", "Credit limit", "Balance", "Sales rep", "Delivery address" }, header);
+                Assert.Equal(new[] { "Customer code", "Name", "Address", "Telephone", "Credit limit", "Balance", "Sales rep", "Delivery address", "On hold" }, header);
                 Assert.Equal(new[] { "CASH01", "TRADE02", "SPAR03" }, rows.Select(r => r[0]));
-                Assert.Equal(new object[] { "TRADE02", "Smith & Sons Trading", "4 Dock Street\nHarbour Park\nDurban\n4001", "031 555 0202", 20000.0, 0.0, "Ben Naidoo", "Warehouse 3, 4 Dock Street, Durban" }, rows[1]);
+                Assert.Equal(new object[] { "TRADE02", "Smith & Sons Trading", "4 Dock Street\nHarbour Park\nDurban\n4001", "031 555 0202", 20000.0, 0.0, "Ben Naidoo", "Warehouse 3, 4 Dock Street, Durban", null }, rows[1]);
                 Assert.Equal("021 555 0101,082 555 0101", rows[0][3]);
+                Assert.Equal("true", rows[0][8]);
             }
         }
 
@@ -51,12 +57,16 @@ namespace IQRetail.Tests
         {
             using (var program = new ProgramRun("IQRetail"))
             {
+                // Item 2001 has no picture element at all, 2002 an empty one.
+                var stock = Path.Combine(program.Data, "IQEntAPI", "001", "IQ_API_Request_Stock.xml");
+                File.WriteAllText(stock, new Regex("<Picture></Picture>").Replace(File.ReadAllText(stock), "", 1));
                 var output = program.Run("/productpictures");
 
                 var pictures = Directory.GetFiles(program.Dropbox("Imports", "Products")).Select(Path.GetFileName).OrderBy(n => n);
                 Assert.Equal(new[] { "1001 Picture.jpg", "1002 Picture.jpg" }, pictures);
                 var bytes = File.ReadAllBytes(program.Dropbox("Imports", "Products", "1001 Picture.jpg"));
                 Assert.Equal(new byte[] { 0xFF, 0xD8 }, bytes.Take(2));
+                Assert.Contains("No image for product 2001", output);
                 Assert.Contains("No image for product 2002", output);
             }
         }
@@ -137,24 +147,28 @@ namespace IQRetail.Tests
             using (var program = new ProgramRun("IQRetail"))
             {
                 File.WriteAllText(Path.Combine(program.Home, "Config", "SQLQueries.txt"),
-                    "SELECT CODE FROM STOCK;Codes.csv;\nSELECT CODE, DESCRIPTION FROM STOCK WHERE ONHAND = 0;Empty.csv");
-                program.Run("/sqlexports");
+                    "SELECT CODE FROM STOCK;Codes.csv;\nSELECT CODE, DESCRIPTION FROM STOCK WHERE ONHAND = 0;Empty.csv;\n");
+                var output = program.Run("/sqlexports");
 
                 Assert.Equal(new[] { "CODE", "1001", "1002", "2001", "2002" }, File.ReadAllLines(program.Dropbox("Imports", "Codes.csv")));
                 Assert.Equal(new[] { "CODE,DESCRIPTION", "2002,Maize Meal 5kg" }, File.ReadAllLines(program.Dropbox("Imports", "Empty.csv")));
+                // The closing ';' ends the export, not the process.
+                Assert.Contains("Exiting Main", output);
             }
         }
 
         [Fact]
-        public void ARefusedSqlQueryIsReportedAndTheNextQueryStillRuns()
+        public void ARefusedSqlQueryIsReportedLeavesItsFileAndTheNextQueryStillRuns()
         {
             using (var program = new ProgramRun("IQRetail"))
             {
+                File.WriteAllText(program.Dropbox("Imports", "Bad.csv"), "CODE\n1001\n");
                 File.WriteAllText(Path.Combine(program.Home, "Config", "SQLQueries.txt"),
                     "SELECT CODE FROM NOSUCH;Bad.csv;\nSELECT DESCRIPTION FROM STOCK WHERE CODE = '1002';One.csv");
                 var output = program.Run("/sqlexports");
 
                 Assert.Contains("no such table: NOSUCH", output);
+                Assert.Equal("CODE\n1001\n", File.ReadAllText(program.Dropbox("Imports", "Bad.csv")));
                 Assert.Equal(new[] { "DESCRIPTION", "Instant Coffee 200g" }, File.ReadAllLines(program.Dropbox("Imports", "One.csv")));
             }
         }

@@ -82,6 +82,7 @@ namespace IQRetail.Tests
                 Assert.Equal(new[] { "SO-501|P-100|2|49.8", "SO-501|P-200|1|18.5", "SO-501|P-200|1|18" },
                     program.Sheet("Orders.xlsx", out header).Select(r => string.Join("|", r[0], r[3], r[4], r[6])));
                 Assert.Equal(new[] { "IN-801|C1003|P-300" }, program.Sheet("Invoices.xlsx", out header).Select(r => string.Join("|", r[0], r[2], r[3])));
+                Assert.Contains("SO-501", File.ReadAllText(program.Dropbox("Imports", "SalesOrders.txt")));
             }
         }
 

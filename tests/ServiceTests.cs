@@ -11,7 +11,7 @@ namespace IQRetail.Tests
 {
     /// <summary>
     /// Service mode: the schedule times each ERP type's action gives (with this project's
-    /// ScheduledTimes "customers@13:30,orders@06:00" and ERPType IQRetail), and the service run
+    /// ScheduledTimes "customers@13:30, orders@06:00" and ERPType IQRetail), and the service run
     /// from the command line.
     /// </summary>
     public class ServiceTests

@@ -3,6 +3,8 @@ using System.Collections.Generic;
 using System.IO;
 using System.Linq;
 using System.Xml.Linq;
+using LorraRex.Core.BasicTable;
+using LorraRex.Core.OpenXML.BasicTable;
 using Xunit;
 
 namespace IQRetail.Tests
@@ -79,10 +81,12 @@ namespace IQRetail.Tests
                 File.Copy(Path.Combine(Samples, "Exported order 7001.xml"), program.Dropbox("Exports", "Exported order 7001.xml"));
                 File.WriteAllText(program.Dropbox("Exports", "Exported order 7009.xml"),
                     File.ReadAllText(Path.Combine(Samples, "Exported order 7001.xml")).Replace("0000100", "9999999"));
+                File.WriteAllText(program.Dropbox("Exports", "Exported order 7000.xml"), "<SalesOrders>");
                 program.Run("/orders");
 
                 Assert.Contains("<Status>Successful</Status>", File.ReadAllText(program.Dropbox("Exports", "SuccessfulOrderImports", "Exported order 7001.xmlResults.txt")));
                 Assert.Contains("<Status>Failed</Status>", File.ReadAllText(program.Dropbox("Exports", "FailedOrderImports", "Exported order 7009.xmlError.txt")));
+                Assert.True(File.Exists(program.Dropbox("Exports", "FailedOrderImports", "Exported order 7000.xmlError.txt")));
 
                 program.Set("UseXMLforOrders", "false");
                 File.Copy(Path.Combine(Samples, "Exported order 7002.xlsx"), program.Dropbox("Exports", "Exported order 7002.xlsx"));
@@ -94,6 +98,18 @@ namespace IQRetail.Tests
                 Assert.Equal("SKY_7002", (string)posted.Descendants("CustomerPoNumber").Single());
                 Assert.Equal(new[] { "A200|DB|2|450|M3", "B300|DB|10|65|BOX" }, posted.Descendants("StockLine")
                     .Select(l => string.Join("|", (string)l.Element("StockCode"), (string)l.Element("Warehouse"), (string)l.Element("OrderQty"), (string)l.Element("Price"), (string)l.Element("OrderUom"))));
+
+                // The same order for a customer the back end refuses.
+                using (var stream = File.Create(program.Dropbox("Exports", "Exported order 7010.xlsx")))
+                using (var writer = new ExcelBasicTableWriter(new DefaultExcelBasicTableParameters { SheetName = "Orders", FirstRowContainsHeader = true }))
+                {
+                    writer.Open(stream);
+                    writer.SetColumns(Enumerable.Range(0, 13).Select(i => new ColumnInfo("Column " + i, i)));
+                    writer.Write(new BasicTableRow { Values = new object[] { 7010.0, "2026-12-12", "9999999", "Nobody", "HB7010", "Ben Naidoo", "DB", 0.0, "A200", "River Sand 1m3", 2.0, "M3", 450.0 } });
+                    writer.Close();
+                }
+                program.Run("/orders");
+                Assert.Contains("<Status>Failed</Status>", File.ReadAllText(program.Dropbox("Exports", "FailedOrderImports", "Exported order 7010.xlsxError.txt")));
             }
         }
 

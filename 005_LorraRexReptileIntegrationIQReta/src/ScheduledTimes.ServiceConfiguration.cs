@@ -72,14 +72,15 @@ namespace LorraRex.Reptile.Integration.IQRetail
                     // Only the first two parts are used; any text after a second '@' is ignored.
                     var splitEntry = scheduleEntry.Split('@');
 
-                    // Whitespace around entries is passed to TimeSpan.Parse, which tolerates
-                    // leading and trailing spaces; an invalid time throws during enumeration.
+                    // Whitespace around times is passed to TimeSpan.Parse, which tolerates leading
+                    // and trailing spaces; an invalid time throws during enumeration. The
+                    // operation name is trimmed, so "06:00, orders@13:30" matches "orders".
                     if (splitEntry.Length == 1)
                     {
                         return new ScheduledEventTime(TimeSpan.Parse(splitEntry[0]), "*");
                     }
 
-                    return new ScheduledEventTime(TimeSpan.Parse(splitEntry[1]), splitEntry[0]);
+                    return new ScheduledEventTime(TimeSpan.Parse(splitEntry[1]), splitEntry[0].Trim());
                 });
             }
         }

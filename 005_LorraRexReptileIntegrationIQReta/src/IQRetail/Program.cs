@@ -155,12 +155,16 @@ namespace IQRetail
                 // imports from the database and "/orders -xml" takes the text route.
                 try
                 {
-                    // When a second argument is present but is not "-xml", no exception is thrown
-                    // and neither branch inside the try runs.
+                    // A second argument other than "-xml", such as "/cmd", takes the database
+                    // import too.
                     if ("-xml".Equals(args[1], StringComparison.OrdinalIgnoreCase))
                     {
                         Console.WriteLine("Processing XML file");
                         TestTextOrders();
+                    }
+                    else
+                    {
+                        TestOrders();
                     }
                 }
                 catch
@@ -183,6 +187,10 @@ namespace IQRetail
                         Console.WriteLine("Processing XML file");
                         TestTextCreditNotes();
                     }
+                    else
+                    {
+                        TestCreditNotes();
+                    }
                 }
                 catch
                 {
@@ -200,6 +208,10 @@ namespace IQRetail
                     {
                         TestTextQuotes();
                     }   
+                    else
+                    {
+                        TestQuotes();
+                    }
                 }
                 catch
                 {
@@ -217,6 +229,10 @@ namespace IQRetail
                     {
                         TestTextQuotesFreehand();
                     } 
+                    else
+                    {
+                        TestQuotesFreehand();
+                    }
                 }
                 catch
                 {
@@ -904,10 +920,9 @@ namespace IQRetail
             {
                 Trace.WriteLine("IQEntAPI.dll not found.");
                 Trace.WriteLine("Is the application in the IQEnterprise folder?");
-                // Environment.Exit ends the process here with code 1, so the Flush after it never
-                // runs.
-                Environment.Exit(1);
+                // The flush comes before Exit so the message reaches the log.
                 Trace.Flush();
+                Environment.Exit(1);
             }
             catch (Exception ex)
             {

@@ -18,12 +18,14 @@ namespace LorraRex.Reptile.Integration.IQRetail.Services
             {
                 serviceRestarted = RestartService(otherService);
             }
+            otherService.Dispose();
             return serviceRestarted;
         }
 
         /// <summary>
-        /// A single 10-second budget covers both the stop and the start. Any failure, including a
-        /// timeout or a service that was not running, returns false.
+        /// A single 10-second budget covers both the stop and the start. A service that is already
+        /// stopped, for example after a crash, is only started. Any failure, including a timeout,
+        /// returns false.
         /// </summary>
         public bool RestartService(ServiceController service)
         {
@@ -33,8 +35,11 @@ namespace LorraRex.Reptile.Integration.IQRetail.Services
             {
                 int millisec1 = System.Environment.TickCount;
                 TimeSpan timeout = TimeSpan.FromMilliseconds(timeoutMilliseconds);
-                service.Stop();
-                service.WaitForStatus(ServiceControllerStatus.Stopped, timeout);
+                if (service.Status != ServiceControllerStatus.Stopped)
+                {
+                    service.Stop();
+                    service.WaitForStatus(ServiceControllerStatus.Stopped, timeout);
+                }
 
                 // count the rest of the timeout
                 int millisec2 = Environment.TickCount;

@@ -458,7 +458,8 @@ namespace LorraRex.Reptile.Integration.IQRetail.ExportTargets.Excel
             }
             else
             {
-                return "false stuff";
+                // An absent element leaves the cell empty.
+                return null;
             }
         }
 

@@ -20,13 +20,13 @@ namespace LorraRex.Reptile.Integration.IQRetail.ExportTargets.Excel
 
             foreach (XElement entity in entities)
             {
-                // Elements missing from an entity give null, which throws at the Length or Replace
-                // calls below.
+                // Elements missing from an entity give null; a missing image is logged as no image,
+                // and a missing code throws at the Replace calls below.
                 string image = (string)entity.Element(sub1);
                 string imageIndex = (string)entity.Element(sub2);
                 string code = (string)entity.Element(sub3);
 
-                if (image.Length>0)
+                if (!string.IsNullOrEmpty(image))
                 {
 
                     string imageName = "";
@@ -62,10 +62,12 @@ namespace LorraRex.Reptile.Integration.IQRetail.ExportTargets.Excel
             {
            // The stream stays open until after Save, since System.Drawing needs the source stream
            // for the image's lifetime.
-           var image= System.Drawing.Image.FromStream(ms);
+           using (var image= System.Drawing.Image.FromStream(ms))
+           {
            // Save without a format uses the image's own format, whatever the ".jpg" extension
            // says.
            image.Save(destination);
+           }
             }
         }
       

@@ -134,12 +134,14 @@ namespace LorraRex.Reptile.Integration.IQRetail.Services.IQRetail
                     Bitmap imgResized = new Bitmap(newImage, new Size((int)(newImage.Width * scaleFactor), (int)(newImage.Height * scaleFactor)));
                     System.IO.MemoryStream ms = new System.IO.MemoryStream();
                     imgResized.Save(ms, newImage.RawFormat);
+                    imgResized.Dispose();
                     resizedImage = ms.ToArray();
                     ms.Dispose();
                     ms.Close();
                     scaleFactor -= 0.05f;
                 }
 
+                newImage.Dispose();
                 return resizedImage;
             }
             catch
@@ -192,11 +194,11 @@ namespace LorraRex.Reptile.Integration.IQRetail.Services.IQRetail
             {
                 throw new IQAPIException(retVal, responseXML);
             }
-            // Escapes every bare ampersand, then the next line folds "&amp;amp;" back into
-            // "&amp;". For example, "A & B" becomes "A &amp; B", and an existing "&amp;" goes to
-            // "&amp;amp;" and back to "&amp;". These two lines must run in this order.
+            // Escapes every bare ampersand, then the next line folds an escaped entity back. For
+            // example, "A & B" becomes "A &amp; B", and an existing "&amp;" or "&lt;" goes to
+            // "&amp;amp;" or "&amp;lt;" and back. These two lines must run in this order.
             responseXML = responseXML.Replace("&", "&amp;");
-            responseXML = responseXML.Replace("&amp;amp;", "&amp;");
+            responseXML = Regex.Replace(responseXML, "&amp;(amp|lt|gt|quot|apos|#[0-9]+|#x[0-9a-fA-F]+);", "&$1;");
             return XDocument.Parse(responseXML);
         }
 
@@ -222,7 +224,7 @@ namespace LorraRex.Reptile.Integration.IQRetail.Services.IQRetail
             int retVal = IQ_API_Request_Debtor_Attributes(message, inputLength, out result, ref resultLength);
             responseXML = ConvertAPIResponse(result, resultLength);
             responseXML = responseXML.Replace("&", "&amp;");
-            responseXML = responseXML.Replace("&amp;amp;", "&amp;");
+            responseXML = Regex.Replace(responseXML, "&amp;(amp|lt|gt|quot|apos|#[0-9]+|#x[0-9a-fA-F]+);", "&$1;");
             // The response is escaped before the failure check, so the exception carries the
             // escaped text. RequestDebtor carries the raw text instead.
             if (retVal != 0)
@@ -241,7 +243,7 @@ namespace LorraRex.Reptile.Integration.IQRetail.Services.IQRetail
             Trace.WriteLine("Requesting Customer Delivery Address Data");
             XElement iqXml = new XElement("IQ_API",
 									new XElement("IQ_API_Request_Debtor", GetStandardElements(),
-										 new XElement("Requested_Attributes", GetDebtorAttributes()),
+										 new XElement("Requested_Attributes", GetDebtorAttributes(), new XElement("Attribute", "Delivery_Address_Details")),
                                          new XElement("Related_Data",
                                             new XElement("Related_Data_Item",
                                             new XElement("Related_Data_Identifier", "api_rd_Debtors_Reps"),
@@ -258,12 +260,13 @@ namespace LorraRex.Reptile.Integration.IQRetail.Services.IQRetail
             int retVal = IQ_API_Request_Debtor_Attributes(message, inputLength, out result, ref resultLength);
             responseXML = ConvertAPIResponse(result, resultLength);
             responseXML = responseXML.Replace("&", "&amp;");
-            responseXML = responseXML.Replace("&amp;amp;", "&amp;");
+            responseXML = Regex.Replace(responseXML, "&amp;(amp|lt|gt|quot|apos|#[0-9]+|#x[0-9a-fA-F]+);", "&$1;");
             if (retVal != 0)
             {
                 throw new IQAPIException(retVal, responseXML);
             }
-            // A Debtor without a Delivery_Address_Details element throws NullReferenceException.
+            // Delivery_Address_Details is requested above; a Debtor without it throws
+            // NullReferenceException.
             return XDocument.Parse(responseXML).Element("IQ_API_Result").Element("IQ_API_Result_Data").Element("IQ_Root_XML").Elements("Debtor").ToDictionary(
                 x => x.Element("Debtor_Account").Value, 
                 x => x.Element("Delivery_Address_Details").Value);
@@ -290,7 +293,7 @@ namespace LorraRex.Reptile.Integration.IQRetail.Services.IQRetail
             responseXML = ConvertAPIResponse(result, resultLength);
 			Trace.WriteLine(responseXML);
             responseXML = responseXML.Replace("&", "&amp;");
-            responseXML = responseXML.Replace("&amp;amp;", "&amp;");
+            responseXML = Regex.Replace(responseXML, "&amp;(amp|lt|gt|quot|apos|#[0-9]+|#x[0-9a-fA-F]+);", "&$1;");
             // Character 160 is the no-break space and 65279 is the byte-order mark / zero-width
             // no-break space. Both are turned into ordinary spaces before parsing.
             responseXML = responseXML.Replace((char)160, ' ');
@@ -322,6 +325,12 @@ namespace LorraRex.Reptile.Integration.IQRetail.Services.IQRetail
 			Trace.WriteLine("Converting API Response");
             responseXML = ConvertAPIResponse(result, resultLength);
 			Trace.WriteLine(responseXML);
+            // A refused query's error reply, traced above, is not data: no file is written for it,
+            // and the caller goes on with the next query.
+            if (retVal != 0)
+            {
+                return;
+            }
             // XmlDocument knows only the predefined XML entities, so these named entities are
             // stripped here. Otherwise LoadXml throws on them.
             responseXML = responseXML.Replace("&plusmn;", "");
@@ -452,7 +461,7 @@ namespace LorraRex.Reptile.Integration.IQRetail.Services.IQRetail
             responseXML = ConvertAPIResponse(result, resultLength);
 			Trace.WriteLine(responseXML);
             responseXML = responseXML.Replace("&", "&amp;");
-            responseXML = responseXML.Replace("&amp;amp;", "&amp;");
+            responseXML = Regex.Replace(responseXML, "&amp;(amp|lt|gt|quot|apos|#[0-9]+|#x[0-9a-fA-F]+);", "&$1;");
             responseXML = responseXML.Replace((char)160, ' ');
             responseXML = responseXML.Replace((char)65279, ' ');
             if (retVal != 0)
@@ -483,7 +492,7 @@ namespace LorraRex.Reptile.Integration.IQRetail.Services.IQRetail
             responseXML = ConvertAPIResponse(result, resultLength);
 			Trace.WriteLine(responseXML);
             responseXML = responseXML.Replace("&", "&amp;");
-            responseXML = responseXML.Replace("&amp;amp;", "&amp;");
+            responseXML = Regex.Replace(responseXML, "&amp;(amp|lt|gt|quot|apos|#[0-9]+|#x[0-9a-fA-F]+);", "&$1;");
             responseXML = responseXML.Replace((char)160, ' ');
             responseXML = responseXML.Replace((char)65279, ' ');
             if (retVal != 0)
@@ -513,7 +522,7 @@ namespace LorraRex.Reptile.Integration.IQRetail.Services.IQRetail
 			Trace.WriteLine("Converting API Response");
             responseXML = ConvertAPIResponse(result, resultLength);
             responseXML = responseXML.Replace("&", "&amp;");
-            responseXML = responseXML.Replace("&amp;amp;", "&amp;");
+            responseXML = Regex.Replace(responseXML, "&amp;(amp|lt|gt|quot|apos|#[0-9]+|#x[0-9a-fA-F]+);", "&$1;");
             responseXML = responseXML.Replace((char)65279, ' ');
             if (retVal != 0)
             {
@@ -542,7 +551,7 @@ namespace LorraRex.Reptile.Integration.IQRetail.Services.IQRetail
 			Trace.WriteLine("Converting API Response");
             responseXML = ConvertAPIResponse(result, resultLength);
             responseXML = responseXML.Replace("&", "&amp;");
-            responseXML = responseXML.Replace("&amp;amp;", "&amp;");
+            responseXML = Regex.Replace(responseXML, "&amp;(amp|lt|gt|quot|apos|#[0-9]+|#x[0-9a-fA-F]+);", "&$1;");
             if (retVal != 0)
             {
                 throw new IQAPIException(retVal, responseXML);
@@ -576,7 +585,7 @@ namespace LorraRex.Reptile.Integration.IQRetail.Services.IQRetail
             responseXML = ConvertAPIResponse(result, resultLength);
 			Trace.WriteLine(responseXML);
             responseXML = responseXML.Replace("&", "&amp;");
-            responseXML = responseXML.Replace("&amp;amp;", "&amp;");
+            responseXML = Regex.Replace(responseXML, "&amp;(amp|lt|gt|quot|apos|#[0-9]+|#x[0-9a-fA-F]+);", "&$1;");
             if (retVal != 0)
             {
                 throw new IQAPIException(retVal, responseXML);
@@ -609,7 +618,7 @@ namespace LorraRex.Reptile.Integration.IQRetail.Services.IQRetail
             Trace.WriteLine("Converting API Response");
             responseXML = ConvertAPIResponse(result, resultLength);
             responseXML = responseXML.Replace("&", "&amp;");
-            responseXML = responseXML.Replace("&amp;amp;", "&amp;");
+            responseXML = Regex.Replace(responseXML, "&amp;(amp|lt|gt|quot|apos|#[0-9]+|#x[0-9a-fA-F]+);", "&$1;");
             if (retVal != 0)
             {
                 throw new IQAPIException(retVal, responseXML);
@@ -637,7 +646,7 @@ namespace LorraRex.Reptile.Integration.IQRetail.Services.IQRetail
 			Trace.WriteLine("Converting API Response");
             responseXML = ConvertAPIResponse(result, resultLength);
             responseXML = responseXML.Replace("&", "&amp;");
-            responseXML = responseXML.Replace("&amp;amp;", "&amp;");
+            responseXML = Regex.Replace(responseXML, "&amp;(amp|lt|gt|quot|apos|#[0-9]+|#x[0-9a-fA-F]+);", "&$1;");
 			Trace.WriteLine(responseXML);
             if (retVal != 0)
             {
@@ -678,7 +687,7 @@ namespace LorraRex.Reptile.Integration.IQRetail.Services.IQRetail
             Trace.WriteLine("Converting API Response");
             responseXML = ConvertAPIResponse(result, resultLength);
             responseXML = responseXML.Replace("&", "&amp;");
-            responseXML = responseXML.Replace("&amp;amp;", "&amp;");
+            responseXML = Regex.Replace(responseXML, "&amp;(amp|lt|gt|quot|apos|#[0-9]+|#x[0-9a-fA-F]+);", "&$1;");
             Trace.WriteLine(responseXML);
             if (retVal != 0)
             {

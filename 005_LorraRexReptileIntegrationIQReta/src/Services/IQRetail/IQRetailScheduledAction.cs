@@ -146,13 +146,12 @@ namespace LorraRex.Reptile.Integration.IQRetail.Services.IQRetail
                 .Split(new Char[] { ';' });
             for (int i = 0; i < Queries.Length; i++)
             {
-                // An empty or whitespace-only entry ends the whole process through
-                // Environment.Exit, not just this method. A trailing ';' in the file produces such
-                // an entry.
+                // An empty or whitespace-only entry ends this export, not the process. A trailing
+                // ';' in the file produces such an entry.
                 if (Queries[i].ToString().Trim() == "")
                 {
                     Console.WriteLine("Exiting program now. No more SQL commands found to execute.");
-                    Environment.Exit(0);
+                    return;
                 }
 
                 if (i % 2 == 0)
@@ -297,19 +296,19 @@ namespace LorraRex.Reptile.Integration.IQRetail.Services.IQRetail
 
                     //Load the xml
                     string orderFile;
-                    // DTDs are refused and no external resolver is used, so the order XML cannot
-                    // pull in outside entities.
-                    using (var xmlReader = XmlReader.Create(inprogressFile, new XmlReaderSettings { DtdProcessing = DtdProcessing.Prohibit, XmlResolver = null }))
-                    {
-                        orderFile = XElement.Load(xmlReader).ToString();
-                    }
                     string orderReturn = "";
 
 
-                    // Each file is submitted in its own try. A failing order is filed as failed
-                    // and does not stop the rest of the batch.
+                    // Each file is read and submitted in its own try. A failing order, malformed
+                    // XML included, is filed as failed and does not stop the rest of the batch.
                     try
                     {
+                        // DTDs are refused and no external resolver is used, so the order XML
+                        // cannot pull in outside entities.
+                        using (var xmlReader = XmlReader.Create(inprogressFile, new XmlReaderSettings { DtdProcessing = DtdProcessing.Prohibit, XmlResolver = null }))
+                        {
+                            orderFile = XElement.Load(xmlReader).ToString();
+                        }
                         IQApi.SubmitSalesOrderXML(orderFile);
                     }
                     catch (Exception ex)
@@ -545,15 +544,15 @@ namespace LorraRex.Reptile.Integration.IQRetail.Services.IQRetail
 
                     //Load the xml
                     string quoteFile;
-                    using (var xmlReader = XmlReader.Create(inprogressFile, new XmlReaderSettings { DtdProcessing = DtdProcessing.Prohibit, XmlResolver = null }))
-                    {
-                        quoteFile = XElement.Load(xmlReader).ToString();
-                    }
                     string quoteReturn = "";
 
 
                     try
                     {
+                        using (var xmlReader = XmlReader.Create(inprogressFile, new XmlReaderSettings { DtdProcessing = DtdProcessing.Prohibit, XmlResolver = null }))
+                        {
+                            quoteFile = XElement.Load(xmlReader).ToString();
+                        }
                         IQApi.SubmitSalesQuoteXML(quoteFile);
                     }
                     catch (Exception ex)

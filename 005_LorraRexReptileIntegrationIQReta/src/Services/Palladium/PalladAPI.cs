@@ -87,7 +87,7 @@ namespace LorraRex.Reptile.Integration.IQRetail.Services.Palladium
 
             var salesOrderList = new Enquiries().GetSalesOrders(ServiceConfiguration.CompanyNumber, fromDate, toDate);
             var filePath = "SalesOrders.txt";
-            DropboxPath.ExportsRoot.GetFilePath(filePath);
+            File.WriteAllText(DropboxPath.ExportsRoot.GetFilePath(filePath), salesOrderList);
 
             return XDocument.Parse(salesOrderList);
         }

@@ -32,7 +32,7 @@ namespace LorraRex.Reptile.Integration.IQRetail.Services.Pastel
                 
             }
 
-            Process.Start(ServiceConfiguration.IntegrationEXE);
+            Process.Start(ServiceConfiguration.IntegrationEXE)?.Dispose();
            
         }
 

@@ -176,7 +176,7 @@ namespace LorraRex.Reptile.Integration.IQRetail.Services.Syspro
                     // characters such as "<" are passed through unchanged.
                     requestString = "<Query><Key><Customer>" + customer.Key.Replace("&", "&amp;") + "</Customer></Key></Query>";
                     returnResult = query.Query(dataArray, "ARSQRY", requestString);
-                    returnResult.Replace(":", "");
+                    returnResult = returnResult.Replace(":", "");
                     Trace.WriteLine(">>>>>>>>>>>>>>>>>>>>>>>>>> Trying to parse XML");
                     Trace.WriteLine(returnResult);
                     var parsedXml = XElement.Parse(returnResult);

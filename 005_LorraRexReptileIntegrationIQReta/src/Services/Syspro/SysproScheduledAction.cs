@@ -176,15 +176,6 @@ namespace LorraRex.Reptile.Integration.IQRetail.Services.Syspro
                     Exception ex = null;
 
                     String orderXML;
-                    // DTD processing is ignored and no resolver is set, so order files cannot pull
-                    // in external entities. The reader is disposed before the file is moved, which
-                    // releases the file so the move can succeed.
-                    using (XmlReader orderReader = XmlReader.Create(orderPath, new XmlReaderSettings { DtdProcessing = DtdProcessing.Ignore, XmlResolver = null }))
-                    {
-                        // A parse failure here happens outside the try below. It ends the whole
-                        // loop and leaves this file and all later files in place.
-                        orderXML = XElement.Load(orderReader).ToString();
-                    }
 
                     string syspro_result = "";
 
@@ -193,6 +184,15 @@ namespace LorraRex.Reptile.Integration.IQRetail.Services.Syspro
 
                     try
                     {
+                        // DTD processing is ignored and no resolver is set, so order files cannot
+                        // pull in external entities. The reader is disposed before the file is
+                        // moved, which releases the file so the move can succeed.
+                        using (XmlReader orderReader = XmlReader.Create(orderPath, new XmlReaderSettings { DtdProcessing = DtdProcessing.Ignore, XmlResolver = null }))
+                        {
+                            // A parse failure lands in the catch below, so the file is filed as
+                            // failed and the loop goes on.
+                            orderXML = XElement.Load(orderReader).ToString();
+                        }
                         syspro_result = SysproApi.SubmitSalesOrderXML(orderXML, mappingfile);
                     }
                     catch (Exception ex2)
