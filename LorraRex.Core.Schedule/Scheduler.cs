@@ -58,7 +58,7 @@ namespace LorraRex.Core.Schedule {
 			lock (sync) {
 				if (IsStopped) {
 					var timer = new Timer();
-					timer.Elapsed += new ElapsedEventHandler(timer_Elapsed);
+					timer.Elapsed += timer_Elapsed;
 					timer.AutoReset = false;
 
 					this.timer = timer;
@@ -353,23 +353,23 @@ namespace LorraRex.Core.Schedule {
 			}
 
 			public void ActionStarted(DateTime actionTime, IScheduleKey scheduleKey) {
-				(actionStarted ?? (actionStarted = Operation.WrapForContext<DateTime, IScheduleKey>(new Action<DateTime, IScheduleKey>(log.ActionStarted), operationContextProvider)))(actionTime, scheduleKey);
+				(actionStarted ?? (actionStarted = Operation.WrapForContext<DateTime, IScheduleKey>(log.ActionStarted, operationContextProvider)))(actionTime, scheduleKey);
 			}
 
 			public void ActionSkipped(DateTime actionTime, IScheduleKey scheduleKey) {
-				(actionSkipped ?? (actionSkipped = Operation.WrapForContext<DateTime, IScheduleKey>(new Action<DateTime, IScheduleKey>(log.ActionSkipped), operationContextProvider)))(actionTime, scheduleKey);
+				(actionSkipped ?? (actionSkipped = Operation.WrapForContext<DateTime, IScheduleKey>(log.ActionSkipped, operationContextProvider)))(actionTime, scheduleKey);
 			}
 
 			public void Rescheduled(DateTime nextScheduledTime, IScheduleKey scheduleKey) {
-				(reschedule ?? (reschedule = Operation.WrapForContext<DateTime, IScheduleKey>(new Action<DateTime, IScheduleKey>(log.Rescheduled), operationContextProvider)))(nextScheduledTime, scheduleKey);
+				(reschedule ?? (reschedule = Operation.WrapForContext<DateTime, IScheduleKey>(log.Rescheduled, operationContextProvider)))(nextScheduledTime, scheduleKey);
 			}
 
 			public void UnhandledException(IScheduleKey scheduleKey, Exception exception) {
-				(unhandledException ?? (unhandledException = Operation.WrapForContext<IScheduleKey, Exception>(new Action<IScheduleKey, Exception>(log.UnhandledException), operationContextProvider)))(scheduleKey, exception);
+				(unhandledException ?? (unhandledException = Operation.WrapForContext<IScheduleKey, Exception>(log.UnhandledException, operationContextProvider)))(scheduleKey, exception);
 			}
 
 			public void NextScheduleTimeBeforeNow(IScheduleKey scheduleKey) {
-				(nextScheduleTimeBeforeNow ?? (nextScheduleTimeBeforeNow = Operation.WrapForContext<IScheduleKey>(new Action<IScheduleKey>(log.NextScheduleTimeBeforeNow), operationContextProvider)))(scheduleKey);
+				(nextScheduleTimeBeforeNow ?? (nextScheduleTimeBeforeNow = Operation.WrapForContext<IScheduleKey>(log.NextScheduleTimeBeforeNow, operationContextProvider)))(scheduleKey);
 			}
 
 			private class NullOperationContextTokenProvider : IOperationContextTokenProvider {
