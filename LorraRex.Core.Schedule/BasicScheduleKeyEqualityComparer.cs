@@ -22,7 +22,7 @@ namespace LorraRex.Core.Schedule {
 			if (obj == null) return 0;
 			// A null instance ID hashes like zero; this only adds collisions, because Equals still
 			// tells null and 0 apart.
-			return HashAccumulator.AcculateHash(HashAccumulator.AcculateHash(0, obj.ActionName), obj.ActionInstanceID ?? 0);
+			return HashAccumulator.AccumulateHash(HashAccumulator.AccumulateHash(0, obj.ActionName), obj.ActionInstanceID ?? 0);
 		}
 	}
 }

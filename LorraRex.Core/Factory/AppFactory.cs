@@ -24,9 +24,8 @@ namespace LorraRex.Core.Factory
                 // first reads of several threads share one factory.
                 lock (appFactoryLock)
                 {
-                    var factory = appFactory ?? GetFactoryFromConfig();
-                    appFactory = factory;
-                    return factory.Container;
+                    appFactory = appFactory ?? GetFactoryFromConfig();
+                    return appFactory.Container;
                 }
             }
 		}

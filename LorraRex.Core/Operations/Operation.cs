@@ -176,9 +176,8 @@ namespace LorraRex.Core.Operations
             {
                 // The cached storage is cast to ICurrentOperationStorage, so the exported tracking
                 // service must implement both interfaces, as OperationTrackingServiceBase does.
-                ICurrentOperationStorage ret = _currentOperationStorage ?? (ICurrentOperationStorage)AppFactory.Instance.GetExportedValue<IOperationTrackingService>();
-                _currentOperationStorage = ret;
-                return ret;
+                _currentOperationStorage = _currentOperationStorage ?? (ICurrentOperationStorage)AppFactory.Instance.GetExportedValue<IOperationTrackingService>();
+                return _currentOperationStorage;
             }
         }
 
@@ -725,7 +724,7 @@ namespace LorraRex.Core.Operations
 
         public int GetHashCode(OperationDataStoreKey obj)
         {
-            return HashAccumulator.AcculateHash(obj.KeyType.GetHashCode(), obj.ValueType);
+            return HashAccumulator.AccumulateHash(obj.KeyType.GetHashCode(), obj.ValueType);
         }
     }
 }

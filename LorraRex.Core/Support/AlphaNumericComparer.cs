@@ -19,8 +19,8 @@ namespace LorraRex.Core.Support
             // Null, empty and whitespace-only strings are all treated alike and sort before any
             // text.
             var xIsNull = string.IsNullOrWhiteSpace(x);
-            var yIsNUll = string.IsNullOrWhiteSpace(y);
-            if(xIsNull != yIsNUll)
+            var yIsNull = string.IsNullOrWhiteSpace(y);
+            if(xIsNull != yIsNull)
             {
                 return xIsNull ? -1 : 1;
             }

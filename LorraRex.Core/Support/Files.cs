@@ -13,9 +13,7 @@ namespace LorraRex.Core.Support
 
             // DeleteOnClose removes the file when the stream is disposed, so callers own its
             // lifetime through the returned stream.
-            var fileStream = System.IO.File.Create(tempFilePath, 4096, FileOptions.DeleteOnClose);
-
-            return fileStream;
+            return System.IO.File.Create(tempFilePath, 4096, FileOptions.DeleteOnClose);
         }
     }
 }

@@ -8,7 +8,7 @@ namespace LorraRex.Core.Support
         /// <summary>
         /// Order matters: adding 1 then 2 gives (0*-29+h1)*-29+h2, unlike 2 then 1.
         /// </summary>
-        public static int AcculateHash(int currentHash, object obj)
+        public static int AccumulateHash(int currentHash, object obj)
         {
             // unchecked lets the multiply wrap instead of throwing when built with overflow
             // checking. A null obj throws NullReferenceException.
@@ -18,7 +18,7 @@ namespace LorraRex.Core.Support
 
         public HashAccumulator Add(object obj)
         {
-            current = AcculateHash(current, obj);
+            current = AccumulateHash(current, obj);
             return this;
         }
 
@@ -27,7 +27,7 @@ namespace LorraRex.Core.Support
             // Each element, in enumeration order, folds into the same running value as Add, so
             // collection elements and single values mix.
             foreach (object obj in collection)
-                current = AcculateHash(current, obj);
+                current = AccumulateHash(current, obj);
             return this;
         }
 

@@ -10,11 +10,10 @@ namespace LorraRex.Core.Support
         /// </summary>
         public static IEqualityComparer<T> For<T, Value>(Func<T, Value> memberSelector)
         {
-            SingleMemberEqualityComparer<T, Value> comparer = new SingleMemberEqualityComparer<T, Value>()
+            return new SingleMemberEqualityComparer<T, Value>()
             {
                 MemberSelector = memberSelector
             };
-            return comparer;
         }
     }
     public class SingleMemberEqualityComparer<T, Value> : EqualityComparer<T>

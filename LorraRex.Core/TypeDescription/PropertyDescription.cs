@@ -35,9 +35,9 @@ namespace LorraRex.Core.TypeDescription
         public PropertyDescription(MemberInfo member) : this(member.DeclaringType, member.Name)
         {}
 
-        public PropertyDescription(Type mememberType, string propertyName)
+        public PropertyDescription(Type memberType, string propertyName)
         {
-            MemberType = mememberType;
+            MemberType = memberType;
             PropertyName = propertyName;
         }
 
@@ -52,7 +52,7 @@ namespace LorraRex.Core.TypeDescription
         /// </summary>
         public override int GetHashCode()
         {
-            return HashAccumulator.AcculateHash(MemberType.GetHashCode(), PropertyName);
+            return HashAccumulator.AccumulateHash(MemberType.GetHashCode(), PropertyName);
         }
 
         #region IEquatable implementation
