@@ -60,9 +60,9 @@ namespace LorraRex.Core.OpenXML.Spreadsheet
                     // One element is reused for every string; the writer serialises it on each
                     // call, so only its text changes between items.
                     var element = new SharedStringItem { Text = new Text() };
-                    foreach (string attribute in this.SharedStrings)
+                    foreach (string sharedString in this.SharedStrings)
                     {
-                        element.Text.Text = attribute;
+                        element.Text.Text = sharedString;
                         stringTableWriter.WriteElement(element);
                     }
                     stringTableWriter.WriteEndElement();

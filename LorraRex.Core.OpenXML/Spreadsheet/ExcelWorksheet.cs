@@ -67,7 +67,7 @@ namespace LorraRex.Core.OpenXML.Spreadsheet
                 // Letters are read from the right: the last letter is 0-based, each earlier letter
                 // is 1-based and scaled by a power of 26, so "A" is 0, "Z" 25, "AA" 26 and "BA"
                 // 52.
-                var reversedCharValues = a1match.Groups[1].Captures[0].Value.Select(c => (int)c - 'A').Reverse().GetEnumerator();
+                var reversedCharValues = a1match.Groups[1].Captures[0].Value.Select(c => c - 'A').Reverse().GetEnumerator();
                 if (reversedCharValues.MoveNext())
                 {
                     columnNumber = reversedCharValues.Current;
