@@ -18,9 +18,8 @@ namespace LorraRex.Core.Service.Controller
             {
                 // Lazy creation without a lock: two threads racing on first access can each build
                 // a controller, and the last one stored wins.
-                var value = instance ?? new ScheduledServiceController();
-                instance = value;
-                return value;
+                instance = instance ?? new ScheduledServiceController();
+                return instance;
             }
         }
 
@@ -47,7 +46,7 @@ namespace LorraRex.Core.Service.Controller
         {
             get { return scheduler.NextDueTime; }
         }
-        public DateTime ScheduerLastIntervalSetTime
+        public DateTime SchedulerLastIntervalSetTime
         {
             get { return scheduler.LastIntervalSetTime; }
         }
