@@ -25,7 +25,7 @@ namespace IQRetail.Tests
             Home = Path.Combine(folder, "program");
             Data = Path.Combine(folder, "data");
             // What earlier runs of the build folder left (its Dropbox, logs) stays behind.
-            Copy(Path.Combine(Root, "005_LorraRexReptileIntegrationIQReta", "bin", "Debug", "net48"), Home, "Dropbox", "EventLog", "TextWriterOutput.log", "ErrorLog.log");
+            Copy(Path.Combine(Root, "LorraRex.Reptile.Integration.IQRetail", "bin", "Debug", "net48"), Home, "Dropbox", "EventLog", "TextWriterOutput.log", "ErrorLog.log");
             foreach (var stub in new[] { "IQEntAPI", "Encore", "PallIntegration" })
             {
                 Copy(Path.Combine(Root, "stubs", stub, "data"), Path.Combine(Data, stub));
