@@ -209,7 +209,7 @@ namespace LorraRex.Reptile.Integration.IQRetail.Services.Palladium
             var discountPercentage = decimal.Zero;
             var vatPercentage = decimal.Zero;
             var vatAmount = default(decimal);
-            decimal ndocwei = 0;
+            decimal documentWeight = 0;
             string shipping = "";
             string notes = "";
             string department = "";
@@ -217,92 +217,92 @@ namespace LorraRex.Reptile.Integration.IQRetail.Services.Palladium
             Trace.WriteLine("Starting the processing of the order");
 
             //Move all the data into a dictionary for easy accesing
-            Dictionary<string, List<string>> stuff = new Dictionary<string, List<string>>();
+            Dictionary<string, List<string>> columnValues = new Dictionary<string, List<string>>();
             // Column names must be unique, because Dictionary.Add throws on a duplicate.
             foreach (ColumnInfo item in columnNames.ToList())
             {
-                stuff.Add(item.Name, new List<string>());
+                columnValues.Add(item.Name, new List<string>());
             }
 
-            int progYbaseValue = 0;
-            int progYnumValue = 0;
+            int rowIndex = 0;
+            int columnIndex = 0;
             // Cells are matched to columns by position. Each row must list its values in the same
             // order as columnNames and must not have more cells than there are columns. Null cells
             // are stored as empty strings, so later lookups never see null.
             foreach (ITableRow tabRow in lineItems)
             {
-                progYnumValue = 0;
+                columnIndex = 0;
                 foreach (object item in tabRow)
                 {
                     if (item != null)
                     {
-                        stuff[columnNames.ToList()[progYnumValue].Name].Add(item.ToString());
+                        columnValues[columnNames.ToList()[columnIndex].Name].Add(item.ToString());
                     }
                     else
                     {
-                        stuff[columnNames.ToList()[progYnumValue].Name].Add("");
+                        columnValues[columnNames.ToList()[columnIndex].Name].Add("");
                     }
 
-                    progYnumValue++;
+                    columnIndex++;
                 }               
-                progYbaseValue++;
+                rowIndex++;
             }
-            //stuff now has all the data
+            //columnValues now has all the data
 
-            bool p = true; 
+            bool hasPrices = true; 
             // Without a "Unit price" column, the document is sent without any money fields: no
             // discount, totals, tax, weight or cost.
-            if (!stuff.ContainsKey("Unit price"))
+            if (!columnValues.ContainsKey("Unit price"))
             {
                 Trace.WriteLine("Unit price not spesified - submiting order without pricing");
-                p = false;
+                hasPrices = false;
             }
 
             //ID
-            documentInternalId = stuff["ID"][0].ToString();
+            documentInternalId = columnValues["ID"][0].ToString();
 
             //User
-            orderedBy = stuff["User"][0].ToString();
+            orderedBy = columnValues["User"][0].ToString();
 
             //Date
-            documentDate = ParseDate(stuff["Date"][0].ToString().Replace("/","-"));
+            documentDate = ParseDate(columnValues["Date"][0].ToString().Replace("/","-"));
 
             //Customer code
-            customerCode = stuff["Customer code"][0].ToString();
+            customerCode = columnValues["Customer code"][0].ToString();
 
             //Reference
-            title = stuff["Reference"][0].ToString();
+            title = columnValues["Reference"][0].ToString();
 
             //VAT
             try
             {
                 // Stores VAT as a multiplier. For example, "0.15" becomes 1.15. A missing or
                 // unparsable value gives 1.0, which makes every line's tax zero.
-                vatPercentage = decimal.Parse(stuff["VAT"][0].ToString(), CultureInfo.InvariantCulture) + decimal.Parse("1.0", CultureInfo.InvariantCulture);
+                vatPercentage = decimal.Parse(columnValues["VAT"][0].ToString(), CultureInfo.InvariantCulture) + decimal.Parse("1.0", CultureInfo.InvariantCulture);
             }
             catch {Console.WriteLine("No VAT percentage spesified in order file");vatPercentage = decimal.Parse("1.0", CultureInfo.InvariantCulture);}
 
             //Discount
-            if(p) discountPercentage = decimal.Parse(stuff["Discount"][0].ToString(), CultureInfo.InvariantCulture);
+            if(hasPrices) discountPercentage = decimal.Parse(columnValues["Discount"][0].ToString(), CultureInfo.InvariantCulture);
 
             // A missing column throws KeyNotFoundException, which is caught so the field stays
             // empty. The same pattern is used for notes, department and the optional line fields
             // below.
-            try { shipping = stuff["Shipping Address"][0].ToString(); } catch { Trace.WriteLine("Shipping address not found in order file"); }
+            try { shipping = columnValues["Shipping Address"][0].ToString(); } catch { Trace.WriteLine("Shipping address not found in order file"); }
 
-            try { notes = stuff["Notes"][0].ToString(); } catch { Trace.WriteLine("Document notes not found in order file"); }
+            try { notes = columnValues["Notes"][0].ToString(); } catch { Trace.WriteLine("Document notes not found in order file"); }
 
-            try { department = stuff["Department"][0].ToString(); } catch { Trace.WriteLine("Department not found in order file"); }
+            try { department = columnValues["Department"][0].ToString(); } catch { Trace.WriteLine("Department not found in order file"); }
 
             //Loop trough lists
-            for (int IDCounter = 0; IDCounter < stuff["ID"].Count; IDCounter++)
+            for (int IDCounter = 0; IDCounter < columnValues["ID"].Count; IDCounter++)
             {
                 // serviceLineNo starts at 1 and becomes the key into itemsInfo, one entry per row.
                 serviceLineNo++;
 
-                string productCode = stuff["Product code"][IDCounter].ToString();
-                string unitCode = stuff["Unit name"][IDCounter].ToString();
-                decimal quantity = decimal.Parse(stuff["Quantity"][IDCounter].ToString(), CultureInfo.InvariantCulture);
+                string productCode = columnValues["Product code"][IDCounter].ToString();
+                string unitCode = columnValues["Unit name"][IDCounter].ToString();
+                decimal quantity = decimal.Parse(columnValues["Quantity"][IDCounter].ToString(), CultureInfo.InvariantCulture);
                 decimal lineDiscountPercentage = default(decimal), lineDiscountAmount = default(decimal), listPrice = default(decimal), unitPrice = default(decimal), cost = default(decimal);
 
                 string location = "";
@@ -312,24 +312,24 @@ namespace LorraRex.Reptile.Integration.IQRetail.Services.Palladium
 
                 bool extraDiscount = false;
 
-                try { itemWeight = decimal.Parse(stuff["Weight"][IDCounter].ToString(), CultureInfo.InvariantCulture); }
+                try { itemWeight = decimal.Parse(columnValues["Weight"][IDCounter].ToString(), CultureInfo.InvariantCulture); }
                 catch { Trace.WriteLine("Weight not spesified."); }
 
-                try { location = stuff["Location"][IDCounter].ToString(); }
+                try { location = columnValues["Location"][IDCounter].ToString(); }
                 catch { Trace.WriteLine("Location not spesified."); }
 
-                try { cost = decimal.Parse(stuff["Cost"][IDCounter].ToString(), CultureInfo.InvariantCulture); }
+                try { cost = decimal.Parse(columnValues["Cost"][IDCounter].ToString(), CultureInfo.InvariantCulture); }
                 catch { Trace.WriteLine("Cost not spesified."); }
 
-                try { taxcode = stuff["Tax code"][IDCounter].ToString(); Trace.WriteLine("Line tax code found in file:" + taxcode); }
+                try { taxcode = columnValues["Tax code"][IDCounter].ToString(); Trace.WriteLine("Line tax code found in file:" + taxcode); }
                 catch { Trace.WriteLine("Line tax code not spesified."); }
 
                 // Both line discount columns must parse. If only one does, both are reset to zero
                 // and the discount is derived from the list price instead.
                 try
                 {
-                    lineDiscountAmount = decimal.Parse(stuff["Line Discount Amount"][IDCounter].ToString(), CultureInfo.InvariantCulture);
-                    lineDiscountPercentage = decimal.Parse(stuff["Line Discount Percentage"][IDCounter].ToString(), CultureInfo.InvariantCulture);
+                    lineDiscountAmount = decimal.Parse(columnValues["Line Discount Amount"][IDCounter].ToString(), CultureInfo.InvariantCulture);
+                    lineDiscountPercentage = decimal.Parse(columnValues["Line Discount Percentage"][IDCounter].ToString(), CultureInfo.InvariantCulture);
                     extraDiscount = true;
                 }
                 catch
@@ -341,12 +341,12 @@ namespace LorraRex.Reptile.Integration.IQRetail.Services.Palladium
 
                 // Cells are never null at this point, so a "Unit price" column is always parsed
                 // when present. An empty cell makes decimal.Parse throw.
-                if (p && stuff["Unit price"][IDCounter].ToString() != null)
+                if (hasPrices && columnValues["Unit price"][IDCounter].ToString() != null)
                 {
-                    unitPrice = decimal.Parse(stuff["Unit price"][IDCounter].ToString(), CultureInfo.InvariantCulture);
-                    if (stuff["List price"][IDCounter].ToString() != null)
+                    unitPrice = decimal.Parse(columnValues["Unit price"][IDCounter].ToString(), CultureInfo.InvariantCulture);
+                    if (columnValues["List price"][IDCounter].ToString() != null)
                     {
-                        listPrice = decimal.Parse(stuff["List price"][IDCounter].ToString(), CultureInfo.InvariantCulture);
+                        listPrice = decimal.Parse(columnValues["List price"][IDCounter].ToString(), CultureInfo.InvariantCulture);
                         if (!extraDiscount)
                         {
                             //Calculate price after discount
@@ -369,7 +369,7 @@ namespace LorraRex.Reptile.Integration.IQRetail.Services.Palladium
 
                 //Caclulate the bottom line numbers
                 decimal lineTotal = default(decimal), lineTax = default(decimal);
-                if (p)
+                if (hasPrices)
                 {
                     // Example: a quantity of 2 at 50 with a multiplier of 1.15 gives lineTotal 100
                     // and lineTax 15. Both are added to the document totals before the unit price
@@ -382,7 +382,7 @@ namespace LorraRex.Reptile.Integration.IQRetail.Services.Palladium
                     //Add the discount to unit price so we post the original list price to Palladium
                     unitPrice = unitPrice + lineDiscountAmount;
 
-                    ndocwei = ndocwei + (itemWeight * quantity);
+                    documentWeight = documentWeight + (itemWeight * quantity);
 
                     // Only the line quantity, tax and total are negated. The running document
                     // totals stay positive until they are negated after the loop.
@@ -400,61 +400,61 @@ namespace LorraRex.Reptile.Integration.IQRetail.Services.Palladium
                 // discount amount, 8 weight, 9 location, 10 cost, 11 tax code. Without prices: 0
                 // product, 1 quantity, 2 unit, 3 location, 4 tax code. Adding or reordering
                 // entries shifts those indices.
-                var values1 = new List<string>();
-                values1.Add(productCode);
-                values1.Add(Convert.ToString(quantity));
-                if (p) values1.Add(Convert.ToString(unitPrice));
-                if (p) values1.Add(Convert.ToString(lineTotal));
-                values1.Add(Convert.ToString(unitCode));
-                if (p) values1.Add(Convert.ToString(lineTax));
-                if (p) values1.Add(Convert.ToString(lineDiscountPercentage));
+                var lineValues = new List<string>();
+                lineValues.Add(productCode);
+                lineValues.Add(Convert.ToString(quantity));
+                if (hasPrices) lineValues.Add(Convert.ToString(unitPrice));
+                if (hasPrices) lineValues.Add(Convert.ToString(lineTotal));
+                lineValues.Add(Convert.ToString(unitCode));
+                if (hasPrices) lineValues.Add(Convert.ToString(lineTax));
+                if (hasPrices) lineValues.Add(Convert.ToString(lineDiscountPercentage));
                 // The discount sent to Palladium is the per-unit discount times the quantity. For
                 // example, 20 × 2 = 40. On credit notes the quantity is already negative here, so
                 // this amount is negative too.
-                if (p) values1.Add(Convert.ToString(quantity * lineDiscountAmount));
-                if (p) values1.Add(Convert.ToString(itemWeight));
-                values1.Add(Convert.ToString(location));
-                if (p) values1.Add(Convert.ToString(cost));
-                values1.Add(Convert.ToString(taxcode));
+                if (hasPrices) lineValues.Add(Convert.ToString(quantity * lineDiscountAmount));
+                if (hasPrices) lineValues.Add(Convert.ToString(itemWeight));
+                lineValues.Add(Convert.ToString(location));
+                if (hasPrices) lineValues.Add(Convert.ToString(cost));
+                lineValues.Add(Convert.ToString(taxcode));
                 Trace.WriteLine("Received all the data");
-                foreach (string item in values1) { Trace.WriteLine("LineItemValue: " + item.ToString()); }
-                itemsInfo[serviceLineNo] = values1;
+                foreach (string item in lineValues) { Trace.WriteLine("LineItemValue: " + item.ToString()); }
+                itemsInfo[serviceLineNo] = lineValues;
             }
             Trace.WriteLine("Received all the data");
 
-            PalladiumSoftware.Integration.Enquiries ss = new PalladiumSoftware.Integration.Enquiries();
+            PalladiumSoftware.Integration.Enquiries enquiries = new PalladiumSoftware.Integration.Enquiries();
             // Looks up the customer by code to get the address, the payment term and an existence
             // check.
-            string doc = new XElement("customerEnquiries", new XElement("customer", new XElement("number", customerCode))).ToString();
-            string soc = ss.GetCustomers(ServiceConfiguration.CompanyNumber, doc);
+            string customerQuery = new XElement("customerEnquiries", new XElement("customer", new XElement("number", customerCode))).ToString();
+            string customerDetails = enquiries.GetCustomers(ServiceConfiguration.CompanyNumber, customerQuery);
             System.Diagnostics.Trace.WriteLine("===================== CUSTOMER DETAILS =====================");
-            System.Diagnostics.Trace.WriteLine(soc);
-            XDocument doc3 = XDocument.Parse(soc);
+            System.Diagnostics.Trace.WriteLine(customerDetails);
+            XDocument customerDocument = XDocument.Parse(customerDetails);
             // An empty enquiry result means the customer is unknown. Returning null makes the
             // caller report "Customer not found". This is a plain text match, so it depends on the
             // exact form of the empty response.
-            if (soc.Contains("<customerEnquiries total=\"0\"></customerEnquiries>"))
+            if (customerDetails.Contains("<customerEnquiries total=\"0\"></customerEnquiries>"))
             {
                 return null;
             }
             string fullName = "";
             // Builds the address one non-empty part per line. Each of these elements must exist in
             // the response, otherwise accessing .Value throws.
-            if (doc3.Element("customerEnquiries").Element("customer").Element("name").Value.ToString() != "") { fullName = doc3.Element("customerEnquiries").Element("customer").Element("name").Value.ToString() + "\n"; }
-            if (doc3.Element("customerEnquiries").Element("customer").Element("street1").Value.ToString() != "") { fullName = fullName + doc3.Element("customerEnquiries").Element("customer").Element("street1").Value.ToString() + "\n"; }
-            if (doc3.Element("customerEnquiries").Element("customer").Element("street2").Value.ToString() != "") { fullName = fullName + doc3.Element("customerEnquiries").Element("customer").Element("street2").Value.ToString() + "\n"; }
-            if (doc3.Element("customerEnquiries").Element("customer").Element("city").Value.ToString() != "") { fullName = fullName + doc3.Element("customerEnquiries").Element("customer").Element("city").Value.ToString() + "\n"; }
-            if (doc3.Element("customerEnquiries").Element("customer").Element("province").Value.ToString() != "") { fullName = fullName + doc3.Element("customerEnquiries").Element("customer").Element("province").Value.ToString() + "\n"; }
+            if (customerDocument.Element("customerEnquiries").Element("customer").Element("name").Value.ToString() != "") { fullName = customerDocument.Element("customerEnquiries").Element("customer").Element("name").Value.ToString() + "\n"; }
+            if (customerDocument.Element("customerEnquiries").Element("customer").Element("street1").Value.ToString() != "") { fullName = fullName + customerDocument.Element("customerEnquiries").Element("customer").Element("street1").Value.ToString() + "\n"; }
+            if (customerDocument.Element("customerEnquiries").Element("customer").Element("street2").Value.ToString() != "") { fullName = fullName + customerDocument.Element("customerEnquiries").Element("customer").Element("street2").Value.ToString() + "\n"; }
+            if (customerDocument.Element("customerEnquiries").Element("customer").Element("city").Value.ToString() != "") { fullName = fullName + customerDocument.Element("customerEnquiries").Element("customer").Element("city").Value.ToString() + "\n"; }
+            if (customerDocument.Element("customerEnquiries").Element("customer").Element("province").Value.ToString() != "") { fullName = fullName + customerDocument.Element("customerEnquiries").Element("customer").Element("province").Value.ToString() + "\n"; }
             // The postal code is preceded by an extra line break, so it ends up after a blank
             // line.
-            if (doc3.Element("customerEnquiries").Element("customer").Element("postal").Value.ToString() != "") { fullName = fullName + "\n" + doc3.Element("customerEnquiries").Element("customer").Element("postal").Value.ToString(); }
+            if (customerDocument.Element("customerEnquiries").Element("customer").Element("postal").Value.ToString() != "") { fullName = fullName + "\n" + customerDocument.Element("customerEnquiries").Element("customer").Element("postal").Value.ToString(); }
 
-            string term = doc3.Element("customerEnquiries").Element("customer").Element("term").Value.ToString();
+            string term = customerDocument.Element("customerEnquiries").Element("customer").Element("term").Value.ToString();
             decimal totalTax = 0;
             decimal discountAmount = 0;
             decimal totalAfterVAT = 0;
 
-            if (p)
+            if (hasPrices)
             {
                 //Document discount is applied to the tax and the subtotal, then the tax is added.
                 totalTax = vatAmount - ((discountPercentage / 100) * vatAmount);
@@ -483,7 +483,7 @@ namespace LorraRex.Reptile.Integration.IQRetail.Services.Palladium
             // any other separator ends the process with exit code 0 before anything is posted.
             char decimalSeperator = Convert.ToChar(CultureInfo.CurrentCulture.NumberFormat.NumberDecimalSeparator);
 
-            if (p)
+            if (hasPrices)
             {
                 if (decimalSeperator == '.')
                 {
@@ -504,8 +504,8 @@ namespace LorraRex.Reptile.Integration.IQRetail.Services.Palladium
                          new XElement("total", totalAfterVAT),
                          new XElement("salesName", orderedBy),
                          new XElement("term", term),
-                         new XElement("TotalWeight", ndocwei),
-                         new XElement("lines", GetOrderLineElements(itemsInfo, documentType, p))); }
+                         new XElement("TotalWeight", documentWeight),
+                         new XElement("lines", GetOrderLineElements(itemsInfo, documentType, hasPrices))); }
 
 
                 else if (decimalSeperator == ',')
@@ -522,15 +522,15 @@ namespace LorraRex.Reptile.Integration.IQRetail.Services.Palladium
                          new XElement("notes", notes),
                          new XElement("department", department),
                          new XElement("reference", title),
-                         new XElement("subTotal", ((string)Convert.ToString(total)).Replace('.', ',')),
-                         new XElement("discountPerc", ((string)Convert.ToString(discountPercentage)).Replace('.', ',')),
-                         new XElement("discountAmount", ((string)Convert.ToString(discountAmount)).Replace('.', ',')),
-                         new XElement("tax", ((string)Convert.ToString(totalTax)).Replace('.', ',')),
-                         new XElement("total", ((string)Convert.ToString(totalAfterVAT)).Replace('.', ',')),
+                         new XElement("subTotal", Convert.ToString(total).Replace('.', ',')),
+                         new XElement("discountPerc", Convert.ToString(discountPercentage).Replace('.', ',')),
+                         new XElement("discountAmount", Convert.ToString(discountAmount).Replace('.', ',')),
+                         new XElement("tax", Convert.ToString(totalTax).Replace('.', ',')),
+                         new XElement("total", Convert.ToString(totalAfterVAT).Replace('.', ',')),
                          new XElement("salesName", orderedBy),
                          new XElement("term", term),
-                         new XElement("TotalWeight", ((string)Convert.ToString(ndocwei)).Replace('.', ',')),
-                         new XElement("lines", GetOrderLineElements(itemsInfo, documentType, p)));
+                         new XElement("TotalWeight", Convert.ToString(documentWeight).Replace('.', ',')),
+                         new XElement("lines", GetOrderLineElements(itemsInfo, documentType, hasPrices)));
                 }
                 else
                 {
@@ -556,7 +556,7 @@ namespace LorraRex.Reptile.Integration.IQRetail.Services.Palladium
                          new XElement("reference", title),
                          new XElement("salesName", orderedBy),
                          new XElement("term", term),
-                         new XElement("lines", GetOrderLineElements(itemsInfo, documentType, p)));
+                         new XElement("lines", GetOrderLineElements(itemsInfo, documentType, hasPrices)));
                 }
                 else if (decimalSeperator == ',')
                 {
@@ -572,7 +572,7 @@ namespace LorraRex.Reptile.Integration.IQRetail.Services.Palladium
                          new XElement("reference", title),
                          new XElement("salesName", orderedBy),
                          new XElement("term", term),
-                         new XElement("lines", GetOrderLineElements(itemsInfo, documentType, p)));
+                         new XElement("lines", GetOrderLineElements(itemsInfo, documentType, hasPrices)));
                 }
                 else
                 {
@@ -596,7 +596,7 @@ namespace LorraRex.Reptile.Integration.IQRetail.Services.Palladium
         private static IEnumerable<XElement> GetOrderLineElements(Dictionary<int, IList<string>> itemsInfo, string documentType, bool pricesAvailable)
         {        
             var lineElements = new List<XElement>();
-            bool pricesIncludedTaxPrepartion = ServiceConfiguration.PricesIncludeVAT;
+            bool pricesIncludeVAT = ServiceConfiguration.PricesIncludeVAT;
 
             int lineNo = 0;
 
@@ -605,21 +605,21 @@ namespace LorraRex.Reptile.Integration.IQRetail.Services.Palladium
                 lineNo++;
                 var values = itemsInfo[itemLineNo];
 
-                PalladiumSoftware.Integration.Enquiries sss = new PalladiumSoftware.Integration.Enquiries();
-                string docLines = new XElement("inventoryItemsEnquiries", new XElement("inventoryItem", new XElement("partNumber", values[0]))).ToString();
+                PalladiumSoftware.Integration.Enquiries enquiries = new PalladiumSoftware.Integration.Enquiries();
+                string itemQuery = new XElement("inventoryItemsEnquiries", new XElement("inventoryItem", new XElement("partNumber", values[0]))).ToString();
                 Trace.WriteLine("===================== CALLING PRODUCTS API =====================");
-                Trace.WriteLine(docLines);
-                string socs = sss.GetInventoryItems(ServiceConfiguration.CompanyNumber, docLines);
+                Trace.WriteLine(itemQuery);
+                string itemDetails = enquiries.GetInventoryItems(ServiceConfiguration.CompanyNumber, itemQuery);
                 Trace.WriteLine("===================== PRODUCT DETAILS =====================");
-                Trace.WriteLine(socs);
+                Trace.WriteLine(itemDetails);
 
                 //Load and read the xml
-                XDocument doc4 = XDocument.Parse(socs);
+                XDocument itemDocument = XDocument.Parse(itemDetails);
 
                 // The product must exist in Palladium with "type", "category" and "sellUnit"
                 // elements, otherwise these reads throw and the whole document fails.
-                string type = doc4.Element("inventoryItemsEnquiries").Element("inventoryItem").Element("type").Value.ToString();
-                string category = doc4.Element("inventoryItemsEnquiries").Element("inventoryItem").Element("category").Value.ToString();
+                string type = itemDocument.Element("inventoryItemsEnquiries").Element("inventoryItem").Element("type").Value.ToString();
+                string category = itemDocument.Element("inventoryItemsEnquiries").Element("inventoryItem").Element("category").Value.ToString();
 
                 string taxCode = "";
                 string location = "";
@@ -631,23 +631,23 @@ namespace LorraRex.Reptile.Integration.IQRetail.Services.Palladium
                     // A location or tax code supplied in the file takes priority over the
                     // product's defaults. If the product has none, the value stays empty.
                     if (values[9] != "") location = values[9];
-                    else try { location = doc4.Element("inventoryItemsEnquiries").Element("inventoryItem").Element("locations").Element("location").Element("name").Value.ToString(); } catch { Trace.WriteLine("Product location not found"); }
+                    else try { location = itemDocument.Element("inventoryItemsEnquiries").Element("inventoryItem").Element("locations").Element("location").Element("name").Value.ToString(); } catch { Trace.WriteLine("Product location not found"); }
 
                     if (values[11] != "") taxCode = values[11];
-                    else try { taxCode = doc4.Element("inventoryItemsEnquiries").Element("inventoryItem").Element("taxCode").Value.ToString(); } catch { Trace.WriteLine("Product tax code not found"); }
+                    else try { taxCode = itemDocument.Element("inventoryItemsEnquiries").Element("inventoryItem").Element("taxCode").Value.ToString(); } catch { Trace.WriteLine("Product tax code not found"); }
                 }
                 else
                 {
                     if (values[3] != "") location = values[3];
-                    else try { location = doc4.Element("inventoryItemsEnquiries").Element("inventoryItem").Element("locations").Element("location").Element("name").Value.ToString(); } catch { Trace.WriteLine("Product location not found"); }
+                    else try { location = itemDocument.Element("inventoryItemsEnquiries").Element("inventoryItem").Element("locations").Element("location").Element("name").Value.ToString(); } catch { Trace.WriteLine("Product location not found"); }
 
                     if (values[4] != "") taxCode = values[4];
-                    else try { taxCode = doc4.Element("inventoryItemsEnquiries").Element("inventoryItem").Element("taxCode").Value.ToString(); } catch { Trace.WriteLine("Product tax code not found"); }
+                    else try { taxCode = itemDocument.Element("inventoryItemsEnquiries").Element("inventoryItem").Element("taxCode").Value.ToString(); } catch { Trace.WriteLine("Product tax code not found"); }
                 }
 
                 // The unit of measure always comes from the product's sell unit, never from the
                 // "Unit name" column in the file.
-                string unitOfMeasure = doc4.Element("inventoryItemsEnquiries").Element("inventoryItem").Element("sellUnit").Value.ToString();
+                string unitOfMeasure = itemDocument.Element("inventoryItemsEnquiries").Element("inventoryItem").Element("sellUnit").Value.ToString();
 
                 char decimalSeperatorCharacter = Convert.ToChar(CultureInfo.CurrentCulture.NumberFormat.NumberDecimalSeparator);
 
@@ -655,7 +655,7 @@ namespace LorraRex.Reptile.Integration.IQRetail.Services.Palladium
                 {
                     if (decimalSeperatorCharacter == '.')
                     {
-                        var lineStuff = new XElement("line",
+                        var lineElement = new XElement("line",
                             new XElement("lineNo", lineNo),
                             new XElement("partNumber", values[0]),
                             new XElement("location", location),
@@ -665,34 +665,34 @@ namespace LorraRex.Reptile.Integration.IQRetail.Services.Palladium
                             new XElement("cost", @values[10]),
                             new XElement("type", type),
                             new XElement("taxCode", taxCode),
-                            new XElement("isPriceTaxInclusive", pricesIncludedTaxPrepartion),
+                            new XElement("isPriceTaxInclusive", pricesIncludeVAT),
                             new XElement("unitPrice", values[2]),
                             new XElement("lineDiscountPerc", values[6]),
                             new XElement("lineDiscountAmt", values[7]),
                             new XElement("lineTax", values[5]),
                             new XElement("lineTotal", values[3]));
 
-                        lineElements.Add(lineStuff);
+                        lineElements.Add(lineElement);
                     }
                     else if (decimalSeperatorCharacter == ',')
                     {
-                        var lineStuff = new XElement("line",
+                        var lineElement = new XElement("line",
                             new XElement("lineNo", lineNo),
                             new XElement("partNumber", values[0]),
                             new XElement("location", location),
-                            new XElement("qty", ((string)Convert.ToString(values[1])).Replace('.', ',')),
+                            new XElement("qty", Convert.ToString(values[1]).Replace('.', ',')),
                             new XElement("unitOfMeasure", unitOfMeasure),
-                            new XElement("itemWeight", ((string)Convert.ToString(values[8])).Replace('.', ',')),
-                            new XElement("cost", ((string)Convert.ToString(values[10])).Replace('.', ',')),
+                            new XElement("itemWeight", Convert.ToString(values[8]).Replace('.', ',')),
+                            new XElement("cost", Convert.ToString(values[10]).Replace('.', ',')),
                             new XElement("type", type),
                             new XElement("taxCode", taxCode),
-                            new XElement("isPriceTaxInclusive", pricesIncludedTaxPrepartion),
-                            new XElement("unitPrice", ((string)Convert.ToString(values[2])).Replace('.', ',')),
-                            new XElement("lineDiscountPerc", ((string)Convert.ToString(values[6])).Replace('.', ',')),
-                            new XElement("lineDiscountAmt", ((string)Convert.ToString(values[7])).Replace('.', ',')),
-                            new XElement("lineTax", ((string)Convert.ToString(values[5])).Replace('.', ',')),
-                            new XElement("lineTotal", ((string)Convert.ToString(values[3])).Replace('.', ',')));
-                        lineElements.Add(lineStuff);
+                            new XElement("isPriceTaxInclusive", pricesIncludeVAT),
+                            new XElement("unitPrice", Convert.ToString(values[2]).Replace('.', ',')),
+                            new XElement("lineDiscountPerc", Convert.ToString(values[6]).Replace('.', ',')),
+                            new XElement("lineDiscountAmt", Convert.ToString(values[7]).Replace('.', ',')),
+                            new XElement("lineTax", Convert.ToString(values[5]).Replace('.', ',')),
+                            new XElement("lineTotal", Convert.ToString(values[3]).Replace('.', ',')));
+                        lineElements.Add(lineElement);
                     }
                     else
                     {
@@ -706,7 +706,7 @@ namespace LorraRex.Reptile.Integration.IQRetail.Services.Palladium
                 {
                     if (decimalSeperatorCharacter == '.')
                     {
-                        var lineStuff = new XElement("line",
+                        var lineElement = new XElement("line",
                             new XElement("lineNo", lineNo),
                             new XElement("partNumber", values[0]),
                             new XElement("location", location),
@@ -714,22 +714,22 @@ namespace LorraRex.Reptile.Integration.IQRetail.Services.Palladium
                             new XElement("unitOfMeasure", unitOfMeasure),
                             new XElement("type", type),
                             new XElement("taxCode", taxCode),
-                            new XElement("isPriceTaxInclusive", pricesIncludedTaxPrepartion));
+                            new XElement("isPriceTaxInclusive", pricesIncludeVAT));
 
-                        lineElements.Add(lineStuff);
+                        lineElements.Add(lineElement);
                     }
                     else if (decimalSeperatorCharacter == ',')
                     {
-                        var lineStuff = new XElement("line",
+                        var lineElement = new XElement("line",
                             new XElement("lineNo", lineNo),
                             new XElement("partNumber", values[0]),
                             new XElement("location", location),
-                            new XElement("qty", ((string)Convert.ToString(values[1])).Replace('.', ',')),
+                            new XElement("qty", Convert.ToString(values[1]).Replace('.', ',')),
                             new XElement("unitOfMeasure", unitOfMeasure),
                             new XElement("type", type),
                             new XElement("taxCode", taxCode),
-                            new XElement("isPriceTaxInclusive", pricesIncludedTaxPrepartion));
-                        lineElements.Add(lineStuff);
+                            new XElement("isPriceTaxInclusive", pricesIncludeVAT));
+                        lineElements.Add(lineElement);
                     }
                     else
                     {

@@ -177,7 +177,7 @@ namespace LorraRex.Reptile.Integration.IQRetail.Services.Palladium
 			{
 				// Starts true, so a file whose submit returns no error goes to the success folder;
 				// only the checks below set it false.
-				bool errorFlag = true;
+				bool succeeded = true;
 				String errorMessage = null;
 
 				System.IO.FileInfo currentFile = new System.IO.FileInfo(file);
@@ -200,11 +200,10 @@ namespace LorraRex.Reptile.Integration.IQRetail.Services.Palladium
 
                             // The import counts as failed when the response lacks an empty
                             // errorMessage element or is exactly the customer-not-found text.
-                            // errorFlag false marks the file as failed.
                             if( !responseMessage.Contains("<errorMessage></errorMessage>") || responseMessage == "Customer not found on Palladium!")
 							{
 								//An Error occurred
-								errorFlag = false;
+								succeeded = false;
 
 								Trace.WriteLine("An error was thrown.");
 								errorMessage = responseMessage;
@@ -213,7 +212,7 @@ namespace LorraRex.Reptile.Integration.IQRetail.Services.Palladium
 						}
 						catch(Exception e)
 						{
-                            errorFlag = false;
+                            succeeded = false;
 
 							Trace.WriteLine("An exception was thrown.");
 							errorMessage = e.ToString();
@@ -224,7 +223,7 @@ namespace LorraRex.Reptile.Integration.IQRetail.Services.Palladium
 				}
 
                 //Move Excel sheet
-				if (!errorFlag)
+				if (!succeeded)
 				{
 					string failedImportsFolder = null;
 
@@ -590,7 +589,7 @@ namespace LorraRex.Reptile.Integration.IQRetail.Services.Palladium
 
 			public String Token { get { return "no context"; } }
 
-			public ScheduleKey() : base(typeof(PalladiumScheduledAction), (int?)null)
+			public ScheduleKey() : base(typeof(PalladiumScheduledAction), null)
 			{
 			}
 
