@@ -13,7 +13,7 @@ namespace LorraRex.Reptile.Integration.IQRetail.ExportTargets.Excel
         /// Saves each entity's base64 image under outputFileName\Products, naming it after the
         /// product code.
         /// </summary>
-        public void ExportImages(IEnumerable<XElement> entities, string outputFileName, string sub1, string sub2, string sub3)
+        public void ExportImages(IEnumerable<XElement> entities, string outputFileName, string imageElementName, string imageIndexElementName, string codeElementName)
         {
             Trace.WriteLine("Retrieve image data");
             Trace.WriteLine(outputFileName);
@@ -22,9 +22,9 @@ namespace LorraRex.Reptile.Integration.IQRetail.ExportTargets.Excel
             {
                 // Elements missing from an entity give null; a missing image is logged as no image,
                 // and a missing code throws at the Replace calls below.
-                string image = (string)entity.Element(sub1);
-                string imageIndex = (string)entity.Element(sub2);
-                string code = (string)entity.Element(sub3);
+                string image = (string)entity.Element(imageElementName);
+                string imageIndex = (string)entity.Element(imageIndexElementName);
+                string code = (string)entity.Element(codeElementName);
 
                 if (!string.IsNullOrEmpty(image))
                 {

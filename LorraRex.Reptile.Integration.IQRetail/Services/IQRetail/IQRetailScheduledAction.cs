@@ -290,7 +290,7 @@ namespace LorraRex.Reptile.Integration.IQRetail.Services.IQRetail
                 foreach (var inprogressFile in inprogressFiles)
                 {
                     bool success = true;
-                    Exception okapiException = null;
+                    Exception importException = null;
 
                     var fileInfo = new FileInfo(inprogressFile);
 
@@ -315,7 +315,7 @@ namespace LorraRex.Reptile.Integration.IQRetail.Services.IQRetail
                     {
                         success = false;
                         Trace.WriteLine("An exception was thrown.");
-                        okapiException = ex;
+                        importException = ex;
                     }
 
                     if (!success)
@@ -331,16 +331,16 @@ namespace LorraRex.Reptile.Integration.IQRetail.Services.IQRetail
                         if (!File.Exists(Path.Combine(destination, fileInfo.Name)))
                         {
                             File.Move(fileInfo.FullName, Path.Combine(destination, fileInfo.Name));
-                            File.WriteAllText(Path.Combine(destination, fileInfo.Name + "Error.txt"), okapiException.ToString());
-                            Trace.WriteLine(okapiException);
+                            File.WriteAllText(Path.Combine(destination, fileInfo.Name + "Error.txt"), importException.ToString());
+                            Trace.WriteLine(importException);
                         }
                         else
                         {
                             File.Delete(Path.Combine(destination, fileInfo.Name));
                             File.Delete(Path.Combine(destination, fileInfo.Name + "Error.txt"));
                             File.Move(fileInfo.FullName, Path.Combine(destination, fileInfo.Name));
-                            File.WriteAllText(Path.Combine(destination, fileInfo.Name + "Error.txt"), okapiException.ToString());
-                            Trace.WriteLine(okapiException);
+                            File.WriteAllText(Path.Combine(destination, fileInfo.Name + "Error.txt"), importException.ToString());
+                            Trace.WriteLine(importException);
                         }
                     }
                     else
@@ -418,7 +418,7 @@ namespace LorraRex.Reptile.Integration.IQRetail.Services.IQRetail
             {
                 bool success = true;
 
-                Exception okapiException = null;
+                Exception importException = null;
 
                 var fileInfo = new FileInfo(inprogressFile);
 
@@ -444,7 +444,7 @@ namespace LorraRex.Reptile.Integration.IQRetail.Services.IQRetail
                     {
                         success = false;
                         Trace.WriteLine("An exception was thrown.");
-                        okapiException = ex;
+                        importException = ex;
                     }
                 }
 
@@ -460,14 +460,14 @@ namespace LorraRex.Reptile.Integration.IQRetail.Services.IQRetail
                         if (!File.Exists(Path.Combine(destination, fileInfo.Name)))
                         {
                             File.Move(fileInfo.FullName, Path.Combine(destination, fileInfo.Name));
-                            File.WriteAllText(Path.Combine(destination, fileInfo.Name + "Error.txt"), okapiException.ToString());
+                            File.WriteAllText(Path.Combine(destination, fileInfo.Name + "Error.txt"), importException.ToString());
                         }
                         else
                         {
                             File.Delete(Path.Combine(destination, fileInfo.Name));
                             File.Delete(Path.Combine(destination, fileInfo.Name + "Error.txt"));
                             File.Move(fileInfo.FullName, Path.Combine(destination, fileInfo.Name));
-                            File.WriteAllText(Path.Combine(destination, fileInfo.Name + "Error.txt"), okapiException.ToString());
+                            File.WriteAllText(Path.Combine(destination, fileInfo.Name + "Error.txt"), importException.ToString());
                         }
                     }
                     else
@@ -538,7 +538,7 @@ namespace LorraRex.Reptile.Integration.IQRetail.Services.IQRetail
                 foreach (var inprogressFile in inprogressFiles)
                 {
                     bool success = true;
-                    Exception okapiException = null;
+                    Exception importException = null;
 
                     var fileInfo = new FileInfo(inprogressFile);
 
@@ -559,7 +559,7 @@ namespace LorraRex.Reptile.Integration.IQRetail.Services.IQRetail
                     {
                         success = false;
                         Trace.WriteLine("An exception was thrown.");
-                        okapiException = ex;
+                        importException = ex;
                     }
 
                     if (!success)
@@ -572,16 +572,16 @@ namespace LorraRex.Reptile.Integration.IQRetail.Services.IQRetail
                         if (!File.Exists(Path.Combine(destination, fileInfo.Name)))
                         {
                             File.Move(fileInfo.FullName, Path.Combine(destination, fileInfo.Name));
-                            File.WriteAllText(Path.Combine(destination, fileInfo.Name + "Error.txt"), okapiException.ToString());
-                            Trace.WriteLine(okapiException);
+                            File.WriteAllText(Path.Combine(destination, fileInfo.Name + "Error.txt"), importException.ToString());
+                            Trace.WriteLine(importException);
                         }
                         else
                         {
                             File.Delete(Path.Combine(destination, fileInfo.Name));
                             File.Delete(Path.Combine(destination, fileInfo.Name + "Error.txt"));
                             File.Move(fileInfo.FullName, Path.Combine(destination, fileInfo.Name));
-                            File.WriteAllText(Path.Combine(destination, fileInfo.Name + "Error.txt"), okapiException.ToString());
-                            Trace.WriteLine(okapiException);
+                            File.WriteAllText(Path.Combine(destination, fileInfo.Name + "Error.txt"), importException.ToString());
+                            Trace.WriteLine(importException);
                         }
                     }
                     else
@@ -654,7 +654,7 @@ namespace LorraRex.Reptile.Integration.IQRetail.Services.IQRetail
             {
                 bool success = true;
 
-                Exception okapiException = null;
+                Exception importException = null;
 
                 var fileInfo = new FileInfo(inprogressFile);
 
@@ -675,7 +675,7 @@ namespace LorraRex.Reptile.Integration.IQRetail.Services.IQRetail
                     {
                         success = false;
                         Trace.WriteLine("An exception was thrown.");
-                        okapiException = ex;
+                        importException = ex;
                     }
                 }
 
@@ -691,14 +691,14 @@ namespace LorraRex.Reptile.Integration.IQRetail.Services.IQRetail
                         if (!File.Exists(Path.Combine(destination, fileInfo.Name)))
                         {
                             File.Move(fileInfo.FullName, Path.Combine(destination, fileInfo.Name));
-                            File.WriteAllText(Path.Combine(destination, fileInfo.Name + "Error.txt"), okapiException.ToString());
+                            File.WriteAllText(Path.Combine(destination, fileInfo.Name + "Error.txt"), importException.ToString());
                         }
                         else
                         {
                             File.Delete(Path.Combine(destination, fileInfo.Name));
                             File.Delete(Path.Combine(destination, fileInfo.Name + "Error.txt"));
                             File.Move(fileInfo.FullName, Path.Combine(destination, fileInfo.Name));
-                            File.WriteAllText(Path.Combine(destination, fileInfo.Name + "Error.txt"), okapiException.ToString());
+                            File.WriteAllText(Path.Combine(destination, fileInfo.Name + "Error.txt"), importException.ToString());
                         }
                     }
                     else
@@ -767,7 +767,7 @@ namespace LorraRex.Reptile.Integration.IQRetail.Services.IQRetail
                 // The earliest upcoming configured time wins. If no entry matches, a
                 // TimeSpan.MaxValue placeholder makes the result DateTime.MaxValue, so the
                 // operation never comes due.
-                var ret =  ServiceConfiguration
+                return ServiceConfiguration
                     .ScheduledTimes
                     .Where(st => st.MatchesFilter(this.Operation))
                     .DefaultIfEmpty(new ScheduledEventTime(TimeSpan.MaxValue, "*"))
@@ -792,8 +792,6 @@ namespace LorraRex.Reptile.Integration.IQRetail.Services.IQRetail
                             }
                             return nextRun;
                         });
-                
-                return ret;
             }
         }
 
@@ -1062,8 +1060,8 @@ namespace LorraRex.Reptile.Integration.IQRetail.Services.IQRetail
             }
         }
 
-        private static void ExportPictures(XDocument iqEntities, string iqRootAttribute, string subattribute1,
-                                           string subattribute2, string subattribute3, string exportFileName,
+        private static void ExportPictures(XDocument iqEntities, string iqRootAttribute, string imageElementName,
+                                           string imageIndexElementName, string codeElementName, string exportFileName,
                                            DateTime exportTime)
         {
             Console.Write("Received Data. Converting to Images");
@@ -1078,7 +1076,7 @@ namespace LorraRex.Reptile.Integration.IQRetail.Services.IQRetail
             string dataExportLocation = IQRetailScheduledAction.DropboxPath.ExportsRoot.GetFilePath("");
             var writer = new ImageWriter();
 
-            writer.ExportImages(lookup, dataExportLocation, subattribute1, subattribute2, subattribute3);
+            writer.ExportImages(lookup, dataExportLocation, imageElementName, imageIndexElementName, codeElementName);
         }
 
         /// <summary>
@@ -1097,8 +1095,7 @@ namespace LorraRex.Reptile.Integration.IQRetail.Services.IQRetail
 
             foreach (var item in lookup)
             {
-                String stg = item.Element(listitemname).Value;
-                listvalues.Add(stg);
+                listvalues.Add(item.Element(listitemname).Value);
             }
 
             return listvalues;
