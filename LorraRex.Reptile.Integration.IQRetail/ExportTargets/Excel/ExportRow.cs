@@ -120,16 +120,16 @@ namespace LorraRex.Reptile.Integration.IQRetail.ExportTargets.Excel
                                 valueGenerator = x => ReadStringWithDefaultValue(x.Element(attributeName), defaultValue);
                                 break;
                             case "Int":
-                                valueGenerator = x => (object)ReadWithDefaultValue<int>(x.Element(attributeName), defaultValue);
+                                valueGenerator = x => ReadWithDefaultValue<int>(x.Element(attributeName), defaultValue);
                                 break;
                             case "Decimal":
-                                valueGenerator = x => (object)ReadWithDefaultValue<decimal>(x.Element(attributeName), defaultValue);
+                                valueGenerator = x => ReadWithDefaultValue<decimal>(x.Element(attributeName), defaultValue);
                                 break;
                             case "Boolean":
-                                valueGenerator = x => (object)ReadBooleanValue(x.Element(attributeName));
+                                valueGenerator = x => ReadBooleanValue(x.Element(attributeName));
                                 break;
                             case "Multiplier":
-                                valueGenerator = x => (object)ReadUnitMultiplier(x.Element(attributeName));
+                                valueGenerator = x => ReadUnitMultiplier(x.Element(attributeName));
                                 break;
                             case "DefaultMultiplier":
                                 // These two types ignore the record and return the configured
@@ -147,34 +147,34 @@ namespace LorraRex.Reptile.Integration.IQRetail.ExportTargets.Excel
                                 valueGenerator = x => ReadUserError(x.Element(attributeName), users);
                                 break;
                             case "Price0":
-                                valueGenerator = x => (object)ReadPrice(x.Element(attributeName), 0);
+                                valueGenerator = x => ReadPrice(x.Element(attributeName), 0);
                                 break;
                             case "Price1":
-                                valueGenerator = x => (object)ReadPrice(x.Element(attributeName), 1);
+                                valueGenerator = x => ReadPrice(x.Element(attributeName), 1);
                                 break;
                             case "Price2":
-                                valueGenerator = x => (object)ReadPrice(x.Element(attributeName), 2);
+                                valueGenerator = x => ReadPrice(x.Element(attributeName), 2);
                                 break;
                             case "Price3":
-                                valueGenerator = x => (object)ReadPrice(x.Element(attributeName), 3);
+                                valueGenerator = x => ReadPrice(x.Element(attributeName), 3);
                                 break;
                             case "Price4":
-                                valueGenerator = x => (object)ReadPrice(x.Element(attributeName), 4);
+                                valueGenerator = x => ReadPrice(x.Element(attributeName), 4);
                                 break;
                             case "Price5":
-                                valueGenerator = x => (object)ReadPrice(x.Element(attributeName), 5);
+                                valueGenerator = x => ReadPrice(x.Element(attributeName), 5);
                                 break;
                             case "Price6":
-                                valueGenerator = x => (object)ReadPrice(x.Element(attributeName), 6);
+                                valueGenerator = x => ReadPrice(x.Element(attributeName), 6);
                                 break;
                             case "Price7":
-                                valueGenerator = x => (object)ReadPrice(x.Element(attributeName), 7);
+                                valueGenerator = x => ReadPrice(x.Element(attributeName), 7);
                                 break;
                             case "Price8":
-                                valueGenerator = x => (object)ReadPrice(x.Element(attributeName), 8);
+                                valueGenerator = x => ReadPrice(x.Element(attributeName), 8);
                                 break;
                             case "Price9":
-                                valueGenerator = x => (object)ReadPrice(x.Element(attributeName), 9);
+                                valueGenerator = x => ReadPrice(x.Element(attributeName), 9);
                                 break;
                             case "SecondLevelString":
                                 // Throws if the first-level element is absent, because Element is
@@ -307,13 +307,13 @@ namespace LorraRex.Reptile.Integration.IQRetail.ExportTargets.Excel
             
             for (int i = 1; i <= 6; i += 1)
             {
-                string x = element.Element(attributeName + i.ToString()).Value.ToString();
+                string addressLine = element.Element(attributeName + i.ToString()).Value.ToString();
                 res += element.Element(attributeName + i.ToString()).Value.ToString();
                 if (i<4)
                 {
                     res += "\n";
                 }
-                else if(i<6 && x!="")
+                else if(i<6 && addressLine!="")
                 {
                     res += ",";
                 }
@@ -497,8 +497,7 @@ namespace LorraRex.Reptile.Integration.IQRetail.ExportTargets.Excel
         {
            try
            {
-               string res = multipleColumnsElement.Elements(attributeNames[1]).Skip(skipCols).First().Element(attributeNames[2]).Value.ToString();
-               return res;
+               return multipleColumnsElement.Elements(attributeNames[1]).Skip(skipCols).First().Element(attributeNames[2]).Value.ToString();
            }
            catch
            {
@@ -515,8 +514,7 @@ namespace LorraRex.Reptile.Integration.IQRetail.ExportTargets.Excel
         {
             try
             {
-                string res = multipleColumnsElement.Elements(attributeNames[0]).Skip(skipCols).First().Element(attributeNames[1]).Value.ToString();
-                return res;
+                return multipleColumnsElement.Elements(attributeNames[0]).Skip(skipCols).First().Element(attributeNames[1]).Value.ToString();
             }
             catch
             {
