@@ -32,7 +32,7 @@ namespace LorraRex.Reptile.Integration.IQRetail.Services.IQRetail
         private static extern void IQ_API_Test_Int(int aValue);
     
         [DllImport("IQEntAPI.DLL", CharSet=CharSet.Unicode, CallingConvention=CallingConvention.StdCall)]
-        private static extern void IQ_API_Test_PChar([MarshalAs(UnmanagedType.LPStr)]string aParam,int aParam_Length,out IntPtr aResult, ref int aResultLength);
+        private static extern void IQ_API_Test_PChar([MarshalAs(UnmanagedType.LPStr)]string aParam,int aParamLength,out IntPtr aResult, ref int aResultLength);
     
         [DllImport("IQEntAPI.DLL", CharSet=CharSet.Unicode, CallingConvention=CallingConvention.StdCall)]
         private static extern void IQ_API_Free_PChar(IntPtr aChar);
@@ -834,12 +834,12 @@ namespace LorraRex.Reptile.Integration.IQRetail.Services.IQRetail
                     warehouse = warehouses.Where(w => w.Value == warehouseName).Single().Key;
                 }
                 discount = (double)lineItem[7];
-                string qty = (string)lineItem[8];
-                double itemAmount = (double)lineItem[10];
-                double itemVAT = (lineItem[12] != null) ? (double)lineItem[12] : 0;
-                // Example: an itemAmount of 50 with a lineItem[12] of 2 gives 100. A null
+                string productCode = (string)lineItem[8];
+                double quantity = (double)lineItem[10];
+                double unitPrice = (lineItem[12] != null) ? (double)lineItem[12] : 0;
+                // Example: a quantity of 50 with a unit price of 2 gives 100. A null
                 // lineItem[12] counts as 0, which makes the line 0.
-                double itemNettAmount = itemAmount * itemVAT;
+                double lineTotal = quantity * unitPrice;
                 // Once set, discountPercent carries over to later lines. When the flag is off,
                 // every line uses "0".
                 if (ServiceConfiguration.UseIQDiscountPercentage)
@@ -847,9 +847,9 @@ namespace LorraRex.Reptile.Integration.IQRetail.Services.IQRetail
                     discountPercent = Convert.ToString(lineItem[17]);
                 }
 
-                totalAmount += itemNettAmount;
+                totalAmount += lineTotal;
 
-                List<string> itemInfo = new List<string>{ qty, Convert.ToString(itemAmount), Convert.ToString(itemVAT), Convert.ToString(itemNettAmount), Convert.ToString(itemNettAmount), discountPercent };
+                List<string> itemInfo = new List<string>{ productCode, Convert.ToString(quantity), Convert.ToString(unitPrice), Convert.ToString(lineTotal), Convert.ToString(lineTotal), discountPercent };
 
                 itemsInfo[itemNumber] = itemInfo;
             }
@@ -1019,18 +1019,18 @@ namespace LorraRex.Reptile.Integration.IQRetail.Services.IQRetail
                     warehouse = warehouses.Where(w => w.Value == warehouseName).Single().Key;
                 }
                 discount = (double)lineItem[7];
-                string qty = (string)lineItem[8];
-                double itemAmount = (double)lineItem[10];
-                double itemVAT = (lineItem[12] != null) ? (double)lineItem[12] : 0;
-                double itemNettAmount = itemAmount * itemVAT;
+                string productCode = (string)lineItem[8];
+                double quantity = (double)lineItem[10];
+                double unitPrice = (lineItem[12] != null) ? (double)lineItem[12] : 0;
+                double lineTotal = quantity * unitPrice;
                 if (ServiceConfiguration.UseIQDiscountPercentage)
                 {
                     discountPercent = Convert.ToString(lineItem[17]);
                 }
 
-                totalAmount += itemNettAmount;
+                totalAmount += lineTotal;
 
-                List<string> itemInfo = new List<string> { qty, Convert.ToString(itemAmount), Convert.ToString(itemVAT), Convert.ToString(itemNettAmount), Convert.ToString(itemNettAmount), discountPercent };
+                List<string> itemInfo = new List<string> { productCode, Convert.ToString(quantity), Convert.ToString(unitPrice), Convert.ToString(lineTotal), Convert.ToString(lineTotal), discountPercent };
 
                 itemsInfo[itemNumber] = itemInfo;
             }

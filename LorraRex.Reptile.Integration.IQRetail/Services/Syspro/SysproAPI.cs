@@ -624,27 +624,27 @@ namespace LorraRex.Reptile.Integration.IQRetail.Services.Syspro
                 customerNumber = (string)row[2];
                 //salesorderno
                 salesOrderNo = (string)row[4];
-                //DepartmentCode 
-                string productCode = (string)row[6];
+                //Warehouse
+                string warehouse = (string)row[6];
+                //Discount
+                double discount = (double)row[7];
+                //ProductCode
+                string productCode = (string)row[8];
                 //Quantity
-                double quantity = (double)row[7];
-                //Uom
-                string uom = (string)row[8];
-                //UnitPriceExcVat 
-                double pricePer = (double)row[10];
-                string warehouse = (string)row[11];
-                // A null VAT cell counts as 0. A non-null cell must hold a boxed double.
-                double vatRate = row[12] != null ? (double)row[12] : 0;
-                double lineValue = pricePer * vatRate;
+                double quantity = (double)row[10];
+                string unit = (string)row[11];
+                // A null unit price cell counts as 0. A non-null cell must hold a boxed double.
+                double unitPrice = row[12] != null ? (double)row[12] : 0;
+                double lineValue = quantity * unitPrice;
                 // The running total is the sum of the lineValue figures over all rows.
                 runningTotal += lineValue;
                 List<string> sysLineItems = new List<string>();
-                sysLineItems.Add(uom);
-                sysLineItems.Add(Convert.ToString(pricePer));
-                sysLineItems.Add(Convert.ToString(vatRate));
-                sysLineItems.Add(Convert.ToString(lineValue));
                 sysLineItems.Add(productCode);
+                sysLineItems.Add(Convert.ToString(quantity));
+                sysLineItems.Add(Convert.ToString(unitPrice));
+                sysLineItems.Add(Convert.ToString(lineValue));
                 sysLineItems.Add(warehouse);
+                sysLineItems.Add(unit);
 
                 // Keys run 1, 2, 3 and so on in row order, so each row gets its own entry.
                 itemsInfo[lineCount] = sysLineItems;
