@@ -81,17 +81,17 @@ namespace LorraRex.Reptile.Integration.IQRetail.Services.Syspro
                     break;
             } //end switch
 
-            // Each public call logs on here and logs off with the same dataArray. The session is
+            // Each public call logs on here and logs off with the same userId. The session is
             // not reused across calls.
-            var dataArray = utilities.Logon(ServiceConfiguration.UserNumber, ServiceConfiguration.UserPassword, ServiceConfiguration.CompanyNumber, ServiceConfiguration.CompanyPassword, Language.ENGLISH, LogDetail.ldNoDebug, sysproInstance, "");
+            var userId = utilities.Logon(ServiceConfiguration.UserNumber, ServiceConfiguration.UserPassword, ServiceConfiguration.CompanyNumber, ServiceConfiguration.CompanyPassword, Language.ENGLISH, LogDetail.ldNoDebug, sysproInstance, "");
             Trace.WriteLine("Requesting Data");
             var query = new Query();
 
 
             // The business object name is passed through unchecked. Whatever it returns must be
             // well-formed XML or XDocument.Parse throws.
-            returnResult = query.Query(dataArray, businessObject, requestString);
-            utilities.Logoff(dataArray);
+            returnResult = query.Query(userId, businessObject, requestString);
+            utilities.Logoff(userId);
             Trace.WriteLine(returnResult);
             return XDocument.Parse(returnResult);
         } //End RequestData
@@ -141,10 +141,10 @@ namespace LorraRex.Reptile.Integration.IQRetail.Services.Syspro
                     break;
             } //end switch
 
-            var dataArray = utilities.Logon(ServiceConfiguration.UserNumber, ServiceConfiguration.UserPassword, ServiceConfiguration.CompanyNumber, ServiceConfiguration.CompanyPassword, Language.ENGLISH, LogDetail.ldNoDebug, sysproInstance, "");
+            var userId = utilities.Logon(ServiceConfiguration.UserNumber, ServiceConfiguration.UserPassword, ServiceConfiguration.CompanyNumber, ServiceConfiguration.CompanyPassword, Language.ENGLISH, LogDetail.ldNoDebug, sysproInstance, "");
             Console.WriteLine("Requesting Data from ARSQ08");
             var query = new Query();
-            returnResult = query.Query(dataArray, "ARSQ08", requestString);
+            returnResult = query.Query(userId, "ARSQ08", requestString);
             Trace.WriteLine(returnResult);
             Console.WriteLine("Data Received");
             //parse return result into a dictionary object, with key=customer code and value = contents of that customer XML
@@ -175,7 +175,7 @@ namespace LorraRex.Reptile.Integration.IQRetail.Services.Syspro
                     // well-formed XML. For example, "A&B" is sent as "A&amp;B". Other reserved
                     // characters such as "<" are passed through unchanged.
                     requestString = "<Query><Key><Customer>" + customer.Key.Replace("&", "&amp;") + "</Customer></Key></Query>";
-                    returnResult = query.Query(dataArray, "ARSQRY", requestString);
+                    returnResult = query.Query(userId, "ARSQRY", requestString);
                     returnResult = returnResult.Replace(":", "");
                     Trace.WriteLine(">>>>>>>>>>>>>>>>>>>>>>>>>> Trying to parse XML");
                     Trace.WriteLine(returnResult);
@@ -258,7 +258,7 @@ namespace LorraRex.Reptile.Integration.IQRetail.Services.Syspro
             Console.WriteLine("Added additional Customer Details from ARSQRY ");
             Trace.WriteLine(result);
 
-            utilities.Logoff(dataArray);
+            utilities.Logoff(userId);
             var xDoc = new XDocument(result);
             return xDoc;
         } //End RequestDebtorsData
@@ -324,10 +324,10 @@ namespace LorraRex.Reptile.Integration.IQRetail.Services.Syspro
                     break;
             } //end switch
 
-            var dataArray = utilities.Logon(ServiceConfiguration.UserNumber, ServiceConfiguration.UserPassword, ServiceConfiguration.CompanyNumber, ServiceConfiguration.CompanyPassword, Language.ENGLISH, LogDetail.ldNoDebug, sysproInstance, "");
+            var userId = utilities.Logon(ServiceConfiguration.UserNumber, ServiceConfiguration.UserPassword, ServiceConfiguration.CompanyNumber, ServiceConfiguration.CompanyPassword, Language.ENGLISH, LogDetail.ldNoDebug, sysproInstance, "");
             Trace.WriteLine("Requesting Data");
             var query = new Query();
-            returnResult = query.Query(dataArray, "SORQSO", requestString);
+            returnResult = query.Query(userId, "SORQSO", requestString);
 
 
 
@@ -348,7 +348,7 @@ namespace LorraRex.Reptile.Integration.IQRetail.Services.Syspro
             {
                 // The sales order key is inserted without escaping, unlike the customer key above.
                 requestString = "<Query><Key><SalesOrder>" + i.Key + "</SalesOrder></Key></Query>";
-                returnResult = query.Query(dataArray, "SORQRY", requestString);
+                returnResult = query.Query(userId, "SORQRY", requestString);
                 returnResult.Replace(":", "");
                 var parsedSO = XElement.Parse(returnResult);
                 Trace.WriteLine("This is a test");
@@ -396,7 +396,7 @@ namespace LorraRex.Reptile.Integration.IQRetail.Services.Syspro
 
             }
             Trace.WriteLine(soResult);
-            utilities.Logoff(dataArray);
+            utilities.Logoff(userId);
             var xmlResult = new XDocument(soResult);
             return xmlResult;
         }
@@ -457,12 +457,12 @@ namespace LorraRex.Reptile.Integration.IQRetail.Services.Syspro
                     break;
             } //end switch
 
-            var dataArray = utilities.Logon(ServiceConfiguration.UserNumber, ServiceConfiguration.UserPassword, ServiceConfiguration.CompanyNumber, ServiceConfiguration.CompanyPassword, Language.ENGLISH, LogDetail.ldNoDebug, sysproInstance, "");
+            var userId = utilities.Logon(ServiceConfiguration.UserNumber, ServiceConfiguration.UserPassword, ServiceConfiguration.CompanyNumber, ServiceConfiguration.CompanyPassword, Language.ENGLISH, LogDetail.ldNoDebug, sysproInstance, "");
             
             Trace.WriteLine("Submiting Sales Data");
             var transactions = new Transaction();
-            returnData = transactions.Post(dataArray, "SORTOI", parameters, orderXMLString);
-            utilities.Logoff(dataArray);
+            returnData = transactions.Post(userId, "SORTOI", parameters, orderXMLString);
+            utilities.Logoff(userId);
 
             Trace.WriteLine(returnData);
             var validationStatus = XDocument.Parse(returnData);
@@ -537,7 +537,7 @@ namespace LorraRex.Reptile.Integration.IQRetail.Services.Syspro
                     sysproInstance = Instance.EncoreInstance_9;
                     break;
             } //end switch
-            var dataArray = utilities.Logon(ServiceConfiguration.UserNumber, ServiceConfiguration.UserPassword, ServiceConfiguration.CompanyNumber, ServiceConfiguration.CompanyPassword, Language.ENGLISH, LogDetail.ldNoDebug, sysproInstance, "");
+            var userId = utilities.Logon(ServiceConfiguration.UserNumber, ServiceConfiguration.UserPassword, ServiceConfiguration.CompanyNumber, ServiceConfiguration.CompanyPassword, Language.ENGLISH, LogDetail.ldNoDebug, sysproInstance, "");
 
             var requestString = GetOrderElements(lineItems).Single().ToString();
 
@@ -546,8 +546,8 @@ namespace LorraRex.Reptile.Integration.IQRetail.Services.Syspro
 
             Trace.WriteLine("Submiting Sales Data");
             var transactions = new Transaction();
-            returnData = transactions.Post(dataArray, "SORTOI", parameters, requestString);
-            utilities.Logoff(dataArray);
+            returnData = transactions.Post(userId, "SORTOI", parameters, requestString);
+            utilities.Logoff(userId);
 
             Trace.WriteLine(returnData);
             var validationStatus = XDocument.Parse(returnData);
