@@ -199,7 +199,7 @@ namespace LorraRex.Reptile.Integration.IQRetail.Services.Palladium
             var itemsInfo = new Dictionary<int, IList<string>>();
             var serviceLineNo = 0;
 
-            bool pricesPresent = ServiceConfiguration.PricesIncludeVAT;
+            bool pricesIncludeVAT = ServiceConfiguration.PricesIncludeVAT;
             DateTime documentDate = DateTime.Now;
             var documentInternalId = default(string);
             var orderedBy = default(string);
