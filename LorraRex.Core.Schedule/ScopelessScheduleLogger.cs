@@ -14,16 +14,16 @@ namespace LorraRex.Core.Schedule {
 			this.logTag = logTag;
 		}
 
-		public void ActionStarted(DateTime actionTime, IScheduleKey schedule) {
-			ScopelessLogger.Log.Info(logTag, "{0} started for scheduled time {1:yyyy/MM/dd HH:mm}", schedule.LogName, actionTime);
+		public void ActionStarted(DateTime actionTime, IScheduleKey scheduleKey) {
+			ScopelessLogger.Log.Info(logTag, "{0} started for scheduled time {1:yyyy/MM/dd HH:mm}", scheduleKey.LogName, actionTime);
 		}
 
-		public void ActionSkipped(DateTime actionTime, IScheduleKey schedule) {
-			ScopelessLogger.Log.Info(logTag, "{0} skipped scheduled time {1:yyyy/MM/dd HH:mm}", schedule.LogName, actionTime);
+		public void ActionSkipped(DateTime actionTime, IScheduleKey scheduleKey) {
+			ScopelessLogger.Log.Info(logTag, "{0} skipped scheduled time {1:yyyy/MM/dd HH:mm}", scheduleKey.LogName, actionTime);
 		}
 
-		public void Rescheduled(DateTime nextScheduledTime, IScheduleKey schedule) {
-			ScopelessLogger.Log.Info(logTag, "{0} next scheduled time {1:yyyy/MM/dd HH:mm}", schedule.LogName, nextScheduledTime);
+		public void Rescheduled(DateTime nextScheduledTime, IScheduleKey scheduleKey) {
+			ScopelessLogger.Log.Info(logTag, "{0} next scheduled time {1:yyyy/MM/dd HH:mm}", scheduleKey.LogName, nextScheduledTime);
 		}
 
 		public void UnhandledException(IScheduleKey scheduleKey, Exception e) {
@@ -33,8 +33,8 @@ namespace LorraRex.Core.Schedule {
 		/// <summary>
 		/// Logged when a schedule's next time is before now, after which it is no longer queued.
 		/// </summary>
-		public void NextScheduleTimeBeforeNow(IScheduleKey schedule) {
-			ScopelessLogger.Log.Info(logTag, "{0} disabled. Next scheduled time before now", schedule.LogName);
+		public void NextScheduleTimeBeforeNow(IScheduleKey scheduleKey) {
+			ScopelessLogger.Log.Info(logTag, "{0} disabled. Next scheduled time before now", scheduleKey.LogName);
 		}
 	}
 }
